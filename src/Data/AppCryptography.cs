@@ -1,0 +1,291 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace SignageApp.Data
+{
+    class AppCryptography
+    {
+        /// <summary>
+        /// Encrypt file data
+        /// </summary>
+        /// <param name="FileContent"></param>
+        /// <param name="FilePath"></param>
+        public static void EncryptFileData(string FileContent, string FilePath)
+        {
+            byte[] EncryptedFileContent = AppCryptography.EncryptInByteArr(CommonFunctions.GetRandomUniqueKey(8, 8), FileContent, true);
+
+            try
+            {
+                System.IO.FileStream fileWriteStrm;
+
+                fileWriteStrm = new System.IO.FileStream(FilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                fileWriteStrm.Write(EncryptedFileContent, 0, EncryptedFileContent.Length);
+
+                fileWriteStrm.Close();
+                fileWriteStrm.Dispose();
+            }
+            catch (Exception Ex)
+            {
+            }
+
+            EncryptedFileContent = null;
+        }
+
+        /// <summary>
+        /// Encrypt file content
+        /// </summary>
+        /// <param name="Password"></param>
+        /// <param name="Content"></param>
+        /// <param name="AddPasswordInHeader"></param>
+        /// <returns></returns>
+        public static byte[] EncryptInByteArr(string Password, string Content, bool AddPasswordInHeader)
+        {
+            // Get Encryption key
+            System.Text.UnicodeEncoding EncryptionKeyEncoding = new System.Text.UnicodeEncoding();
+            byte[] EncryptionKey = EncryptionKeyEncoding.GetBytes(Password);
+
+            byte[] SaltByteArr = GetSaltByteArray();
+
+            // Encrypt it to memory
+            RijndaelManaged RijndaelCrypto = new RijndaelManaged();
+
+            // Seting block encryption size
+            RijndaelCrypto.BlockSize = 128;
+
+            MemoryStream memoryStrm = new MemoryStream();
+            CryptoStream cryptoStrm = new CryptoStream(memoryStrm, RijndaelCrypto.CreateEncryptor(EncryptionKey, SaltByteArr), CryptoStreamMode.Write);
+
+            byte[] Content1ByteArray = System.Text.Encoding.UTF8.GetBytes(Content);
+
+            cryptoStrm.Write(Content1ByteArray, 0, Content1ByteArray.Length);
+
+            try
+            {
+                cryptoStrm.FlushFinalBlock();
+            }
+            catch
+            {
+            }
+
+            cryptoStrm.Close();
+            cryptoStrm = null;
+
+            // In header add secret password
+            ASCIIEncoding PasswordEncoding = new System.Text.ASCIIEncoding();
+            byte[] PasswordHash = PasswordEncoding.GetBytes(Password);
+
+            MemoryStream outMemoryStrm = new MemoryStream();
+            BinaryWriter binaryWriteStrm = new BinaryWriter(outMemoryStrm);
+
+            if (AddPasswordInHeader == true)
+                binaryWriteStrm.Write(PasswordHash);
+
+            binaryWriteStrm.Write(memoryStrm.ToArray());
+
+            binaryWriteStrm.Close();
+            memoryStrm.Close();
+            memoryStrm = null;
+
+            byte[] Result = outMemoryStrm.ToArray();
+
+            outMemoryStrm.Close();
+            outMemoryStrm.Dispose();
+
+            return Result;
+        }
+
+        /// <summary>
+        /// Decrypt encrypted file of App
+        /// </summary>
+        /// <param name="FilePath"></param>
+        /// <returns></returns>
+        public static string DecryptFileData(string FilePath)
+        {
+            string Result = "";
+
+            try
+            {
+                byte[] newHash = new byte[8];
+                byte[] HashByteArr = System.IO.File.ReadAllBytes(FilePath);
+
+                for (int i = 0; i < 8; i++)
+                {
+                    newHash[i] = HashByteArr[i];
+                }
+
+                // Provide password from header
+                string HashChar = (new System.Text.ASCIIEncoding()).GetString(newHash);
+
+                // Get Decryption key
+                byte[] PasswordReceived = (new System.Text.UnicodeEncoding()).GetBytes(HashChar);
+
+                byte[] SaltByteArrayDec = GetSaltByteArray();
+
+                MemoryStream orgMemoryStrm = new MemoryStream();
+                RijndaelManaged RijndaelCrypto = new RijndaelManaged();
+
+                // Setting block decryption size
+                RijndaelCrypto.BlockSize = 128;
+
+                CryptoStream DecryptionStrm = new CryptoStream(orgMemoryStrm, RijndaelCrypto.CreateDecryptor(PasswordReceived, SaltByteArrayDec), CryptoStreamMode.Write);
+
+                // Decrypt the byte array
+                DecryptionStrm.Write(HashByteArr, 8, HashByteArr.Length - 8);
+
+                try
+                {
+                    DecryptionStrm.FlushFinalBlock();
+                }
+                catch (Exception Ex)
+                {
+                }
+
+                DecryptionStrm = null;
+                RijndaelCrypto = null;
+
+                Result = System.Text.Encoding.UTF8.GetString(orgMemoryStrm.ToArray());
+
+                orgMemoryStrm.Close();
+                orgMemoryStrm.Dispose();
+                orgMemoryStrm = null;
+                HashByteArr = null;
+            }
+            catch (Exception Ex)
+            {
+            }
+
+            return Result;
+        }
+
+        /// <summary>
+        /// Decrypt string with given key
+        /// </summary>
+        /// <param name="Password"></param>
+        /// <param name="Content"></param>
+        /// <returns></returns>
+        public static string DecryptInString(string Password, string Content)
+        {
+            string Result = "";
+
+            try
+            {
+                // Get Encryption key
+                System.Text.UnicodeEncoding EncryptionKeyEncoding = new System.Text.UnicodeEncoding();
+                byte[] EncryptionKey = null;
+
+                if (Password == "")
+                {
+                    EncryptionKey = GetSaltByteArray();
+                }
+                else if (Password != "")
+                {
+                    EncryptionKey = EncryptionKeyEncoding.GetBytes(Password);
+                }
+
+                byte[] SaltByteArrayDec = GetSaltByteArray();
+
+                MemoryStream orgMemoryStrm = new MemoryStream();
+                RijndaelManaged RijndaelCrypto = new RijndaelManaged();
+                RijndaelCrypto.BlockSize = 128;
+
+                CryptoStream DecryptionStrm = new CryptoStream(orgMemoryStrm, RijndaelCrypto.CreateDecryptor(EncryptionKey, SaltByteArrayDec), CryptoStreamMode.Write);
+
+                byte[] xxBytes = System.Convert.FromBase64String(Content);
+
+                DecryptionStrm.Write(xxBytes, 0, xxBytes.Length);
+
+                try
+                {
+                    DecryptionStrm.FlushFinalBlock();
+                }
+                catch (Exception Ex)
+                {
+                }
+
+                DecryptionStrm = null;
+
+                Result = System.Text.Encoding.UTF8.GetString(orgMemoryStrm.ToArray());
+
+                orgMemoryStrm.Close();
+                orgMemoryStrm = null;
+            }
+            catch (Exception Ex)
+            {
+            }
+
+            return Result;
+        }
+
+        /// <summary>
+        /// Encrypt string with given key
+        /// </summary>
+        /// <param name="Password"></param>
+        /// <param name="Content"></param>
+        /// <returns></returns>
+        public static string EncryptInString(string Password, string Content)
+        {
+            string Result = "";
+
+            try
+            {
+                // Get Encryption key
+                System.Text.UnicodeEncoding EncryptionKeyEncoding = new System.Text.UnicodeEncoding();
+                byte[] EncryptionKey = null;
+
+                if (Password == "")
+                {
+                    EncryptionKey = GetSaltByteArray();
+                }
+                else if (Password != "")
+                {
+                    EncryptionKey = EncryptionKeyEncoding.GetBytes(Password);
+                }
+
+                byte[] SaltByteArray = GetSaltByteArray();
+
+                // Encrypt it to memory
+                RijndaelManaged RijndaelCrypto = new RijndaelManaged();
+                RijndaelCrypto.BlockSize = 128;
+
+                MemoryStream memoryStrm = new MemoryStream();
+                CryptoStream cryptoStrm = new CryptoStream(memoryStrm, RijndaelCrypto.CreateEncryptor(EncryptionKey, SaltByteArray), CryptoStreamMode.Write);
+
+                byte[] Content1ByteArray = System.Text.Encoding.UTF8.GetBytes(Content);
+
+                cryptoStrm.Write(Content1ByteArray, 0, Content1ByteArray.Length);
+
+                try
+                {
+                    cryptoStrm.FlushFinalBlock();
+                }
+                catch (Exception Ex)
+                {
+                }
+
+                cryptoStrm.Close();
+                cryptoStrm = null;
+
+                Result = System.Convert.ToBase64String(memoryStrm.ToArray());
+
+                memoryStrm.Close();
+                memoryStrm = null;
+            }
+            catch (Exception Ex)
+            {
+            }
+
+            return Result;
+        }
+
+        /// <summary>
+        /// Get salt byte array
+        /// </summary>
+        /// <returns></returns>
+        public static byte[] GetSaltByteArray()
+        {
+            return new System.Text.UnicodeEncoding().GetBytes("CHANGEME");
+        }
+    }
+}
