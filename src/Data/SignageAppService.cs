@@ -71,9 +71,9 @@ namespace SignageApp.Data
         {
             try
             {
-                CommonFunctions.WriteDevLogs("Init");
-                CommonFunctions.WriteDevLogs("LogPath " + CommonFunctions.LogPath);
-                CommonFunctions.WriteDevLogs("SignagePath " + CommonFunctions.SignagePath);
+                AppOutputLogs.WriteDevLogs("Init");
+                AppOutputLogs.WriteDevLogs("LogPath " + CommonFunctions.LogPath);
+                AppOutputLogs.WriteDevLogs("SignagePath " + CommonFunctions.SignagePath);
 
                 if (!Directory.Exists(CommonFunctions.LogPath))
                 {
@@ -124,7 +124,7 @@ namespace SignageApp.Data
 
                 CommonFunctions.SerialNumber = Machine_ID;
 
-                CommonFunctions.WriteDevLogs("Init Complete");
+                AppOutputLogs.WriteDevLogs("Init Complete");
 
             }
             catch (Exception ex)
@@ -215,7 +215,7 @@ namespace SignageApp.Data
 
         public static void WriteException(string str)
         {
-            CommonFunctions.WriteDevLogs(str);
+            AppOutputLogs.WriteDevLogs(str);
         }
 
         public static bool DownloadFiles(bool DownloadAvailableFlag)
@@ -677,7 +677,7 @@ namespace SignageApp.Data
             {
                 if (ThreadName == "Startup")
                 {
-                    CommonFunctions.IntervalConnectionStartTime = CommonFunctions.DateTimeParse(CommonFunctions.GetDateTimeInDate().ToString("MM-dd-yyyy HH:mm:00"), "MM'-'dd'-'yyyy HH:mm:ss");
+                    CommonFunctions.IntervalConnectionStartTime = CommonFunctions.DateTimeParse(SignageApp.WebUI.Pages.Index.GetDateTimeInDate().ToString("MM-dd-yyyy HH:mm:00"), "MM'-'dd'-'yyyy HH:mm:ss");
                 }
                 CommonFunctions.SetIntervalConnectionStartTime();
             }
@@ -715,7 +715,7 @@ namespace SignageApp.Data
                 {
                     PrepareAndUploadLogs(false);
                 }
-                CommonFunctions.ForceConnectionClosed();
+                ForceConnectionClosed();
                 GC.Collect();
             }
         }
@@ -731,7 +731,7 @@ namespace SignageApp.Data
                 }
 
                 //Get Current Date and Time
-                DateTime dtCurrent = CommonFunctions.GetDateTimeInDate();
+                DateTime dtCurrent = SignageApp.WebUI.Pages.Index.GetDateTimeInDate();
                 string MinuteType = CommonFunctions.SysParam["DownloadTimeLimit"];
                 MinuteType = MinuteType.Substring(0, MinuteType.LastIndexOf(" "));
 

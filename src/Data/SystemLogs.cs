@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Net;
 using System.IO;
+using Microsoft.JSInterop;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 

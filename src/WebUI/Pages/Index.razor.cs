@@ -15,7 +15,6 @@ using System.Xml;
 using Xamarin.Essentials;
 using Microsoft.Win32;
 using SignageApp.WebUI;
-using SignageApp.HttpServer.Messages;
 using System.Security.Cryptography;
 using System.IO;
 
@@ -224,8 +223,8 @@ namespace SignageApp.WebUI.Pages
             {
                 try
                 {
-                    CommonFunctions.WriteDevLogs(exception.ToString());
-                    CommonFunctions.WriteDevLogs("Need to reconnect server.");
+                    AppOutputLogs.WriteDevLogs(exception.ToString());
+                    AppOutputLogs.WriteDevLogs("Need to reconnect server.");
                 }
                 catch (Exception)
                 {
@@ -239,7 +238,7 @@ namespace SignageApp.WebUI.Pages
             // arrive. Any message other than "UpdateRoutine" is only logged.
             hubConnection.On<string, string>(serialNo, async (user, message) =>
             {
-                CommonFunctions.WriteDevLogs("UpdateRoutine message : " + message);
+                AppOutputLogs.WriteDevLogs("UpdateRoutine message : " + message);
                 if (message == "UpdateRoutine")
                 {
                     await InvokeUpdateServer();
@@ -250,9 +249,9 @@ namespace SignageApp.WebUI.Pages
             });
             try
             {
-                CommonFunctions.WriteDevLogs("Reconnecting.");
+                AppOutputLogs.WriteDevLogs("Reconnecting.");
                 await hubConnection.StartAsync();
-                CommonFunctions.WriteDevLogs("Reconnected.");
+                AppOutputLogs.WriteDevLogs("Reconnected.");
             }
             catch (Exception ex)
             {
@@ -279,8 +278,8 @@ namespace SignageApp.WebUI.Pages
             {
                 try
                 {
-                    CommonFunctions.WriteDevLogs(exception.ToString());
-                    CommonFunctions.WriteDevLogs("Need to reconnect server. Attempting Manually.");
+                    AppOutputLogs.WriteDevLogs(exception.ToString());
+                    AppOutputLogs.WriteDevLogs("Need to reconnect server. Attempting Manually.");
                 }
                 catch (Exception)
                 {
@@ -288,10 +287,10 @@ namespace SignageApp.WebUI.Pages
                 await ReIntSignalR();
             };
             var serialNo = SignageSVC.GetSystemMACID();
-            CommonFunctions.WriteDevLogs("UpdateRoutine : " + serialNo);
+            AppOutputLogs.WriteDevLogs("UpdateRoutine : " + serialNo);
             hubConnection.On<string, string>(serialNo, async (user, message) =>
             {
-                CommonFunctions.WriteDevLogs("UpdateRoutine message : " + message);
+                AppOutputLogs.WriteDevLogs("UpdateRoutine message : " + message);
                 if (message == "UpdateRoutine")
                 {
                     await InvokeUpdateServer();
@@ -302,7 +301,7 @@ namespace SignageApp.WebUI.Pages
             try
             {
                 await hubConnection.StartAsync();
-                CommonFunctions.WriteDevLogs("Build: " + CommonFunctions.BuildVersion);
+                AppOutputLogs.WriteDevLogs("Build: " + CommonFunctions.BuildVersion);
             }
             catch (Exception ex)
             {
@@ -332,14 +331,14 @@ namespace SignageApp.WebUI.Pages
         {
             if (first)
             {
-                CommonFunctions.WriteDevLogs("OnAfterRender");
+                AppOutputLogs.WriteDevLogs("OnAfterRender");
                 js.InvokeVoidAsync("StartCounter");
                 CommonFunctions.timr.Elapsed += StartSlideshow;
                 // The countdown timer runs only when system parameters exist, which matches the
                 // countdown line shown in BuildRenderTree.
                 if (!CommonFunctions.IsParamSizeZero())
                 {
-                    CommonFunctions.WriteDevLogs("Timer Enabled");
+                    AppOutputLogs.WriteDevLogs("Timer Enabled");
                     CommonFunctions.timr.Enabled = true;
                     CommonFunctions.timr.Start();
                 }
@@ -358,12 +357,12 @@ namespace SignageApp.WebUI.Pages
 
         public void CheckIFLoaded(object sender, EventArgs e)
         {
-            CommonFunctions.WriteDevLogs("Called CheckIFLoaded ");
+            AppOutputLogs.WriteDevLogs("Called CheckIFLoaded ");
             // isSSLoaded is cleared before StartSignage, so a manual start and a timer start
             // cannot both start the scheduler. Stopping timr ends the countdown checks.
             if (CommonFunctions.isSSLoaded)
             {
-                CommonFunctions.WriteDevLogs("Called CheckIFLoaded - Inside");
+                AppOutputLogs.WriteDevLogs("Called CheckIFLoaded - Inside");
                 CommonFunctions.isSSLoaded = false;
                 CommonFunctions.timr.Stop();
                 StartSignage();
@@ -385,7 +384,7 @@ namespace SignageApp.WebUI.Pages
 
         public async Task StartSlideshow()
         {
-            CommonFunctions.WriteDevLogs("Called StartSlideshow Manually");
+            AppOutputLogs.WriteDevLogs("Called StartSlideshow Manually");
             await js.InvokeVoidAsync("ShowLoader");
             await Task.Delay(100);
             CommonFunctions.Once = true;
@@ -398,7 +397,7 @@ namespace SignageApp.WebUI.Pages
 
         public async void StartSlideshow(object sender, EventArgs e)
         {
-            CommonFunctions.WriteDevLogs("Called StartSlideshow by Timer");
+            AppOutputLogs.WriteDevLogs("Called StartSlideshow by Timer");
             var spanValue = await js.InvokeAsync<string>("getSpanCount");
 
             // The timer acts only when the page countdown shows 0 or 1. At 1 it waits a further
@@ -409,7 +408,7 @@ namespace SignageApp.WebUI.Pages
                 {
                     await Task.Delay(1000);
                 }
-                CommonFunctions.WriteDevLogs("Called StartSlideshow by Timer - inside ");
+                AppOutputLogs.WriteDevLogs("Called StartSlideshow by Timer - inside ");
                 await js.InvokeVoidAsync("ShowLoader");
                 await Task.Delay(100);
                 await js.InvokeVoidAsync("StartSlideshow");
@@ -448,7 +447,7 @@ namespace SignageApp.WebUI.Pages
             }
             catch (Exception e)
             {
-                CommonFunctions.WriteDevLogs(e.ToString());
+                AppOutputLogs.WriteDevLogs(e.ToString());
             }
         }
         public async Task CallSSFnc()
@@ -462,11 +461,11 @@ namespace SignageApp.WebUI.Pages
             {
                 // If the slideshow call fails, the template is written again from disk and the
                 // whole render is retried through RunIt, which calls CallSSFnc again.
-                CommonFunctions.WriteDevLogs(e.ToString());
+                AppOutputLogs.WriteDevLogs(e.ToString());
                 CommonFunctions.IsBlankPage = false;
 
                 string TempFilePath = CommonFunctions.TempPath + "temp_" + HTMLTemplateFile;
-                CommonFunctions.WriteDevLogs("TempFilePath: " + TempFilePath);
+                AppOutputLogs.WriteDevLogs("TempFilePath: " + TempFilePath);
                 string FileContent = CommonFunctions.ReadAllText(CommonFunctions.SignagePath + HTMLTemplateFile);
                 // The template refers to a default.jpg placeholder, which is swapped for the
                 // bundled blank image. On Android the image is served under the _content path.
@@ -509,7 +508,7 @@ namespace SignageApp.WebUI.Pages
                             });
                             CommonFunctions.IsSecondPresentation = true;
                             await CallSSFnc();
-                            CommonFunctions.WriteDevLogs(ex.ToString());
+                            AppOutputLogs.WriteDevLogs(ex.ToString());
                         }
 
                     }
@@ -523,12 +522,12 @@ namespace SignageApp.WebUI.Pages
             }
             catch (Exception e)
             {
-                CommonFunctions.WriteDevLogs(e.ToString());
-                CommonFunctions.WriteDevLogs("IsBlankPage: " + IsBlankPage.ToString());
+                AppOutputLogs.WriteDevLogs(e.ToString());
+                AppOutputLogs.WriteDevLogs("IsBlankPage: " + IsBlankPage.ToString());
                 CommonFunctions.IsBlankPage = false;
 
                 string TempFilePath = CommonFunctions.TempPath + "temp_" + HTMLTemplateFile;
-                CommonFunctions.WriteDevLogs("TempFilePath: " + TempFilePath);
+                AppOutputLogs.WriteDevLogs("TempFilePath: " + TempFilePath);
                 string FileContent = CommonFunctions.ReadAllText(CommonFunctions.SignagePath + HTMLTemplateFile);
                 FileContent = FileContent.Replace("default.jpg", Device.RuntimePlatform == "Android" ? "_content/SignageApp/images/blank.png" : "blank.png");
                 File.WriteAllText(TempFilePath, FileContent);
@@ -607,7 +606,7 @@ namespace SignageApp.WebUI.Pages
 
         public void StartSignage()
         {
-            CommonFunctions.WriteDevLogs("Called StartSignage - Inside");
+            AppOutputLogs.WriteDevLogs("Called StartSignage - Inside");
             CommonFunctions.ParsedDay = ParseEventList();
             StartTimer();
         }
@@ -883,7 +882,7 @@ namespace SignageApp.WebUI.Pages
             {
                 if (!MediaFile.StartsWith("Msg_"))
                 {
-                    if (CommonFunctions.CurrentDownloadingSong != MediaFile)
+                    if (SignageAppService.CurrentDownloadingSong != MediaFile)
                     {
                         CommonFunctions.WriteLine("Signage|Not Exist on disk and not downloading - Skip it");
                         //for some reason file removed even after downloading. i.e if it is invalid file like 0 byte file
@@ -1270,7 +1269,7 @@ namespace SignageApp.WebUI.Pages
                 }
                 catch (Exception ex)
                 {
-                    CommonFunctions.WriteDevLogs(ex.ToString());
+                    AppOutputLogs.WriteDevLogs(ex.ToString());
                     CommonFunctions.WriteLine("Signage|PickupNextItemForVideoVolume - Error: " + ex.Message);
                     CommonFunctions.PreviousItemIsVideo = false;
                 }
