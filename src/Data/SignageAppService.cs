@@ -801,6 +801,8 @@ namespace SignageApp.Data
                 CommonFunctions.DownloadSystemFiles(".vdnld", "Downloadlist");
                 Task.Delay(100);
 
+                CommonFunctions.IsUpdateAvailable = DownloadApplication().Result;
+
                 PrepareAndUploadLogs(false);
 
                 Task.Delay(4000);
@@ -811,6 +813,7 @@ namespace SignageApp.Data
 
                     PrepareAndUploadLogs(false);
                 }
+                ConnectionClosed();
             }
             catch (Exception ex)
             {
@@ -1144,7 +1147,7 @@ namespace SignageApp.Data
                 CommonFunctions.CreateDataFile();
             }
 
-            string EncryptedContent = CommonFunctions.ReadAllText(FilePath);
+            string EncryptedContent = AppCryptography.DecryptFileData(FilePath);
 
             if (EncryptedContent != "")
             {

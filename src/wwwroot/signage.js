@@ -18,9 +18,10 @@ function getSpanCount() {
     return counter ? counter.innerText : "";
 }
 
-function ShowLoader() { ShowThisById("MainLoader"); }
+// The start screen and the slideshow each hold a #MainLoader.
+function ShowLoader() { document.querySelectorAll("#MainLoader").forEach(function (e) { e.style.display = ""; }); }
 
-function HideLoader() { HideThisById("MainLoader"); }
+function HideLoader() { document.querySelectorAll("#MainLoader").forEach(function (e) { e.style.display = "none"; }); }
 
 function StartSlideshow() {
     document.querySelector(".MainScreen").style.display = "none";

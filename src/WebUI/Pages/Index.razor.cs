@@ -21,7 +21,7 @@ using System.IO;
 namespace SignageApp.WebUI.Pages
 {
     [Route("/")]
-    public partial class Index : ComponentBase
+    public partial class Index : ComponentBase, IDisposable
     {
         public static string HTMLTemplateFile = "";
         public static bool IsDefaultTemplate = false;
@@ -313,6 +313,10 @@ namespace SignageApp.WebUI.Pages
         }
         public void Dispose()
         {
+            // A page that is closed stops its handlers on the shared static timers.
+            CommonFunctions.timr.Elapsed -= StartSlideshow;
+            Timer_Parser.Elapsed -= Timer_Parser_Tick;
+            Timer_Duration.Elapsed -= Timer_Duration_Tick;
             StateHasChanged();
         }
         private async Task CopyTextToClipboard()
@@ -397,25 +401,35 @@ namespace SignageApp.WebUI.Pages
 
         public async void StartSlideshow(object sender, EventArgs e)
         {
-            AppOutputLogs.WriteDevLogs("Called StartSlideshow by Timer");
-            var spanValue = await js.InvokeAsync<string>("getSpanCount");
-
-            // The timer acts only when the page countdown shows 0 or 1. At 1 it waits a further
-            // second so the countdown visibly reaches zero.
-            if (spanValue == "0" || spanValue == "1")
+            try
             {
-                if (spanValue == "1")
+                AppOutputLogs.WriteDevLogs("Called StartSlideshow by Timer");
+                var spanValue = await js.InvokeAsync<string>("getSpanCount");
+
+                // The timer acts only when the page countdown shows 0 or 1. At 1 it waits a further
+                // second so the countdown visibly reaches zero.
+                if (spanValue == "0" || spanValue == "1")
                 {
-                    await Task.Delay(1000);
+                    if (spanValue == "1")
+                    {
+                        await Task.Delay(1000);
+                    }
+                    AppOutputLogs.WriteDevLogs("Called StartSlideshow by Timer - inside ");
+                    await js.InvokeVoidAsync("ShowLoader");
+                    await Task.Delay(100);
+                    await js.InvokeVoidAsync("StartSlideshow");
+                    await Task.Delay(100);
+                    await js.InvokeVoidAsync("HideLoader");
+                    await Task.Delay(100);
+                    CheckIFLoaded(null, null);
                 }
-                AppOutputLogs.WriteDevLogs("Called StartSlideshow by Timer - inside ");
-                await js.InvokeVoidAsync("ShowLoader");
-                await Task.Delay(100);
-                await js.InvokeVoidAsync("StartSlideshow");
-                await Task.Delay(100);
-                await js.InvokeVoidAsync("HideLoader");
-                await Task.Delay(100);
-                CheckIFLoaded(null, null);
+            }
+            catch (Exception ex)
+            {
+                // The page no longer answers (its circuit is gone): it stops listening to the
+                // countdown, so an unanswered call cannot end the host process.
+                CommonFunctions.timr.Elapsed -= StartSlideshow;
+                AppOutputLogs.WriteDevLogs(ex.ToString());
             }
 
 
