@@ -243,7 +243,7 @@ namespace SignageApp.WebUI.Pages
                 {
                     await InvokeUpdateServer();
                     await Task.Delay(100);
-                    StateHasChanged();
+                    await InvokeAsync(StateHasChanged);
                 }
 
             });
@@ -295,7 +295,7 @@ namespace SignageApp.WebUI.Pages
                 {
                     await InvokeUpdateServer();
                     await Task.Delay(100);
-                    StateHasChanged();
+                    await InvokeAsync(StateHasChanged);
                 }
             });
             try
@@ -1459,7 +1459,7 @@ namespace SignageApp.WebUI.Pages
             SignageAppService.StopConnectionThread(false);
             SignageAppService.StartConnectionThread("Manually", true);
             await js.InvokeVoidAsync("HideDoUpdate");
-            StateHasChanged();
+            await InvokeAsync(StateHasChanged);
         }
 
     }
