@@ -1,0 +1,129 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using SignageApp.Data;
+using Xunit;
+
+namespace SignageApp.Tests
+{
+    public class ConnectionRoutineTests : PlayerTest
+    {
+        private void StartPlayer()
+        {
+            InstallSampleParam();
+            new SignageAppService(Context.JSInterop.JSRuntime).Init();
+        }
+
+        [Fact]
+        public async Task RoutineDownloadsThePortalsFilesAndUploadsTheLog()
+        {
+            Portal portal = await StartPortal();
+            StartPlayer();
+
+            SignageAppService.MakeConnection();
+
+            foreach (string Extension in new[] { ".vxml", ".vevt", ".vdnld" })
+                Assert.True(File.Exists(CommonFunctions.DownloadPath + Serial + Extension), Extension);
+            foreach (string FileName in new[] { "7.html", "sample1.png", "sample2.png" })
+                Assert.Equal(File.ReadAllBytes(Path.Combine(portal.Content, FileName.EndsWith(".html") ? "Visuallist" : "Visuals", FileName)), File.ReadAllBytes(CommonFunctions.SignagePath + FileName));
+            Assert.Contains("#PlayerSerialNumber=" + Serial, DecryptLines(Path.Combine(portal.Received, "SystemLogs.log")));
+            Assert.Equal("Sample Subscriber - Front Window", Calls("WriteInId").Single().Arguments[1]);
+            Assert.Single(Calls("ShowThisById"), c => (string)c.Arguments[0] == "HiddenSS");
+            Assert.False(CommonFunctions.IsConnectionStart);
+
+            CommonFunctions.SysData.Clear();
+            CommonFunctions.ParseSystemData();
+            Assert.NotNull(CommonFunctions.SysData["LastConnectionAttempt"]);
+            Assert.NotNull(CommonFunctions.SysData["LastSuccessUpdate"]);
+
+            // A second routine runs whole: the page's Update button and the interval timer rely on it.
+            SignageAppService.MakeConnection();
+            Assert.Equal(2, Calls("WriteInId").Count);
+        }
+
+        [Fact]
+        public void UnreachablePortalFailsTheConnectionWithoutUpload()
+        {
+            StartPlayer();
+            SystemLogs.WriteDownloadRoutine_LogFile("kept");
+
+            SignageAppService.StartConnectionThread("Startup", true);
+            WaitFor(() => File.Exists(CommonFunctions.LogPath + "UpdtLst.log") && DecryptLines(CommonFunctions.LogPath + "UpdtLst.log").Any(l => l.EndsWith("Connection Failed")));
+
+            Assert.False(CommonFunctions.IsConnectionStart);
+            Assert.Contains("Connection FAILED", CommonFunctions.MakeConnectionLogString.ToString());
+            Assert.Contains(DecryptLines(CommonFunctions.LogPath + "DwnldLst.log"), l => l.EndsWith("|kept"));
+        }
+
+        [Fact]
+        public void ErrorAnswerMarksTheKeyInvalidAndKeepsTheLogs()
+        {
+            using HttpListener Listener = new HttpListener();
+            Listener.Prefixes.Add("http://127.0.0.1:5193/");
+            Listener.Start();
+            UseServer("http://127.0.0.1:5193");
+            StartPlayer();
+            SystemLogs.WriteDownloadRoutine_LogFile("kept");
+            Task Answers = Task.Run(() =>
+            {
+                // testconnection, then one "Error:" upload; then the portal goes away.
+                foreach (string Answer in new[] { "success", "Error: Invalid security key" })
+                {
+                    HttpListenerContext Request = Listener.GetContext();
+                    using (StreamWriter w = new StreamWriter(Request.Response.OutputStream)) { w.Write(Answer); }
+                }
+                Listener.Stop();
+            });
+
+            Thread Routine = new Thread(SignageAppService.MakeConnection);
+            Routine.Start();
+            Answers.Wait(TimeSpan.FromSeconds(10));
+            WaitFor(() => CommonFunctions.InvalidSecurityKey, 4);
+            Assert.Contains("Invalid security key", CommonFunctions.MakeConnectionLogString.ToString());
+            Assert.Contains(DecryptLines(CommonFunctions.LogPath + "DwnldLst.log"), l => l.EndsWith("|kept"));
+
+            // The retry five seconds later meets no portal: the routine closes without downloading.
+            Assert.True(Routine.Join(TimeSpan.FromSeconds(15)));
+            Assert.False(CommonFunctions.IsConnectionStart);
+            Assert.False(File.Exists(CommonFunctions.DownloadPath + Serial + ".vxml"));
+        }
+
+        [Fact]
+        public async Task DiskLimitFreesFiveArchivedFilesAndStopsTheDownload()
+        {
+            await StartPortal();
+            StartPlayer();
+            CommonFunctions.SysParam["PlayerSongFileLimit"] = "0";
+            CommonFunctions.DownloadSystemFiles(".vdnld", "Downloadlist");
+            for (int i = 1; i <= 6; i++)
+                File.WriteAllText(CommonFunctions.SignagePath + "old" + i + ".png", "old");
+
+            SignageAppService.DownloadFiles(false);
+
+            // default.html and the six old files are archived (not in the list): five of them go.
+            // The template needs no disk check and comes all the same.
+            Assert.Equal(2, Directory.GetFiles(CommonFunctions.SignagePath).Count(f => !f.EndsWith("7.html")));
+            Assert.True(File.Exists(CommonFunctions.SignagePath + "7.html"));
+            Assert.False(File.Exists(CommonFunctions.SignagePath + "sample1.png"));
+            Assert.Contains("Insufficient memory in disk.", CommonFunctions.MakeConnectionLogString.ToString());
+        }
+
+        [Fact]
+        public async Task DownloadListLinesThatFailToParseAreSkipped()
+        {
+            Portal portal = await StartPortal();
+            StartPlayer();
+            File.Copy(Path.Combine(portal.Content, "Visuals", "sample1.png"), Path.Combine(portal.Content, "Visuals", "baddate.png"));
+            File.Copy(Path.Combine(portal.Content, "Visuals", "sample1.png"), Path.Combine(portal.Content, "Visuals", "nodate.png"));
+            File.WriteAllText(CommonFunctions.DownloadPath + Serial + ".vdnld",
+                "sample1.png 2048 -d \"12-01-2026\"\nbaddate.png 2048 -d \"13-45-2026\"\nnodate.png 2048\nlist.v3u 1 -d \"12-01-2026\"\n");
+
+            SignageAppService.DownloadFiles(false);
+
+            Assert.Equal(new[] { "default.html", "sample1.png" }, Directory.GetFiles(CommonFunctions.SignagePath).Select(Path.GetFileName).OrderBy(n => n));
+        }
+    }
+}
