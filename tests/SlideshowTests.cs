@@ -1,0 +1,130 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using SignageApp.Data;
+using Xunit;
+using Index = SignageApp.WebUI.Pages.Index;
+
+namespace SignageApp.Tests
+{
+    public class SlideshowTests : PlayerTest
+    {
+        private static string Content(string Folder, string FileName) => Path.Combine(AppContext.BaseDirectory, "portal-content", Folder, FileName);
+
+        /// <summary>
+        /// The sample content on disk, as the connection routine leaves it, with one-second items
+        /// and the given lines as today's schedule.
+        /// </summary>
+        private Index StartPage(params string[] TodaysLines)
+        {
+            InstallSampleParam();
+            File.WriteAllText(CommonFunctions.DownloadPath + Serial + ".vxml", File.ReadAllText(Content("VisualXML", Serial + ".vxml")).Replace("Duration=\"5\"", "Duration=\"1\""));
+            File.WriteAllLines(CommonFunctions.DownloadPath + Serial + ".vevt", new[] { "# today", "[" + DateTime.Now.DayOfWeek + "]" }.Concat(TodaysLines));
+            File.Copy(Content("Visuallist", "7.html"), CommonFunctions.SignagePath + "7.html");
+            foreach (string Media in new[] { "sample1.png", "sample2.png" })
+                File.Copy(Content("Visuals", Media), CommonFunctions.SignagePath + Media);
+            Index page = RenderPage().Instance;
+            CommonFunctions.ParseVXMLFile();
+            return page;
+        }
+
+        private void Schedule(params string[] Lines)
+        {
+            CommonFunctions.TodayEventList = new Queue(Lines);
+        }
+
+        [Fact]
+        public async Task SlideshowPlaysThePlaylistsItemsInOrderAndLogsThem()
+        {
+            Index page = StartPage("playfromlist \"1.v3u\" from \"00:00:00\" \"23:59:59\"");
+
+            await page.StartSlideshow();
+            WaitFor(() => File.Exists(CommonFunctions.LogPath + "EventLst.log") && DecryptLines(CommonFunctions.LogPath + "EventLst.log").Length >= 2);
+
+            string[] Played = DecryptLines(CommonFunctions.LogPath + "EventLst.log");
+            Assert.EndsWith("|IMG|sample1.png|Played [1.v3u]", Played[0]);
+            Assert.EndsWith("|IMG|sample2.png|Played [1.v3u]", Played[1]);
+            Assert.Single(Calls("StartSlideshow"));
+            Assert.Contains(Calls("WriteHTML"), c => ((string)c.Arguments[0]).Contains("zone_2") && ((string)c.Arguments[0]).Contains("blank.png"));
+            Assert.Equal("zone_2", Calls("RenderSlideShowProperties").First().Arguments[2]);
+            string[] Media = Calls("RenderMediaFnc").Select(c => (string)c.Arguments[0]).ToArray();
+            Assert.Contains("FName=\"sample1.png\"", Media[0]);
+            Assert.Contains("FName=\"sample2.png\"", Media[1]);
+        }
+
+        [Fact]
+        public void WaitUntilAheadHoldsTheDefaultPage()
+        {
+            Index page = StartPage();
+            Schedule("waituntil today \"23:59:59\"", "playfromcamp \"10\"");
+
+            page.ParseTodayList();
+            page.ParseTodayList();
+
+            Assert.Equal(2, CommonFunctions.TodayEventList.Count);
+            Assert.Equal(File.ReadAllText(CommonFunctions.SignagePath + "default.html"), Calls("WriteHTML").Single().Arguments[0]);
+            Assert.Empty(Calls("RenderMediaFnc"));
+        }
+
+        [Fact]
+        public void PassedEndTimeDropsThePlaylistAndCampaignPlaysOnce()
+        {
+            Index page = StartPage();
+            Schedule("# comment", "playfromlist \"1.v3u\" from \"00:00:00\" \"00:00:01\"", "playfromcamp \"10\"", "waituntil today \"23:59:59\"");
+
+            page.ParseTodayList();
+
+            Assert.Equal(new object[] { "waituntil today \"23:59:59\"" }, CommonFunctions.TodayEventList.ToArray());
+            Assert.Contains("VCSId=\"10\"", (string)Calls("RenderMediaFnc").Single().Arguments[0]);
+            Assert.True(CommonFunctions.PlayFromCampaign);
+            Assert.Equal("sample2.png", CommonFunctions.CurrentPlayingMedia);
+        }
+
+        [Fact]
+        public void MissingTemplatePlaysTheDefaultPage()
+        {
+            Index page = StartPage();
+            File.Delete(CommonFunctions.SignagePath + "7.html");
+            Schedule("playfromcamp \"10\"", "playfromlist \"1.v3u\" from \"00:00:00\" \"23:59:59\"");
+
+            page.ParseTodayList();
+
+            // The campaign item is dropped, the playlist waits for its template.
+            Assert.Equal(new object[] { "playfromlist \"1.v3u\" from \"00:00:00\" \"23:59:59\"" }, CommonFunctions.TodayEventList.ToArray());
+            Assert.Equal(File.ReadAllText(CommonFunctions.SignagePath + "default.html"), Calls("WriteHTML").Single().Arguments[0]);
+            Assert.Empty(Calls("RenderMediaFnc"));
+            Assert.False(CommonFunctions.IsPlaying);
+        }
+
+        [Fact]
+        public void PlaylistWrapsToItsFirstItem()
+        {
+            Index page = StartPage();
+            CommonFunctions.PlayListIndex["1.v3u"] = "1";
+            Schedule("playfromlist \"1.v3u\" from \"00:00:00\" \"23:59:59\"");
+
+            page.ParseTodayList();
+
+            Assert.Equal("sample1.png", CommonFunctions.CurrentPlayingMedia);
+            Assert.Equal("0", CommonFunctions.PlayListIndex["1.v3u"]);
+            Assert.True(CommonFunctions.IsPlaying);
+            Assert.Equal(1, CommonFunctions.PlayDuration);
+        }
+
+        [Fact]
+        public void PausedOrEmptyDayPlaysNothing()
+        {
+            Index page = StartPage("playfromcamp \"10\"");
+            File.AppendAllText(CommonFunctions.DownloadPath + Serial + ".vevt", "pause\n");
+
+            Assert.Equal(0, page.ParseEventList());
+            Assert.Null(CommonFunctions.TodayEventList);
+
+            File.WriteAllText(CommonFunctions.DownloadPath + Serial + ".vevt", "[" + DateTime.Now.AddDays(1).DayOfWeek + "]\nplayfromcamp \"10\"\n");
+            Assert.Equal(DateTime.Now.Day, page.ParseEventList());
+            Assert.Empty(CommonFunctions.TodayEventList);
+        }
+    }
+}
