@@ -308,14 +308,16 @@ namespace SignageApp.Data
                     string[] Rows = System.IO.File.ReadAllLines(CommonFunctions.LogPath + "Channel.log");
                     foreach (string row in Rows)
                     {
+                        // Rows are encrypted: the filters read their decrypted text.
+                        string text = AppCryptography.DecryptInString(UniqueKeyForLogFiles, row);
                         if (LogFor == "IncludeSongFiles")
                         {
-                            if (row.IndexOf(".v3u") < 0)
+                            if (text.IndexOf(".v3u") < 0)
                                 SbLogContent.AppendLine(row);
                         }
                         else
                         {
-                            if (row.IndexOf(LogFor) >= 0)
+                            if (text.IndexOf(LogFor) >= 0)
                                 SbLogContent.AppendLine(row);
                         }
                     }
