@@ -10,14 +10,7 @@ namespace SignageApp.Tests
 {
     public class HubPushTests : PlayerTest
     {
-        /// <summary>
-        /// The "Triggered update" lines of UpdtLst.log, in the file or already uploaded by the routine.
-        /// </summary>
-        private static string[] Triggered(Portal portal)
-        {
-            return new[] { CommonFunctions.LogPath + "UpdtLst.log", Path.Combine(portal.Received, "SystemLogs.log") }
-                .Where(File.Exists).SelectMany(DecryptLines).Where(l => l.Contains("|SUCCESS:Triggered update from ")).ToArray();
-        }
+        private static string[] Triggered(Portal portal) => UpdateLines(portal).Where(l => l.Contains("|SUCCESS:Triggered update from ")).ToArray();
 
         [Fact]
         public async Task PushToTheSerialRunsTheUpdateRoutineAndOtherMessagesAreOnlyLogged()

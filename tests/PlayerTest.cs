@@ -111,6 +111,15 @@ namespace SignageApp.Tests
             return File.ReadAllLines(FilePath).Where(l => l != "").Select(l => AppCryptography.DecryptInString(SystemLogs.UniqueKeyForLogFiles, l)).ToArray();
         }
 
+        /// <summary>
+        /// The lines of UpdtLst.log, in the file or already uploaded to the portal by a routine.
+        /// </summary>
+        protected static string[] UpdateLines(Portal portal)
+        {
+            return new[] { CommonFunctions.LogPath + "UpdtLst.log", Path.Combine(portal.Received, "SystemLogs.log") }
+                .Where(File.Exists).SelectMany(DecryptLines).ToArray();
+        }
+
         protected static void WaitFor(Func<bool> Condition, int Seconds = 20)
         {
             DateTime End = DateTime.Now.AddSeconds(Seconds);
