@@ -18,12 +18,12 @@ namespace SignageApp.Tests
             Portal portal = await StartPortal();
             InstallSampleParam();
             var page = RenderPage();
-            WaitFor(() => File.ReadAllText(CommonFunctions.LogPath + "Developer.log").Contains("Build: "));
+            WaitFor(() => DeveloperLog().Contains("Build: "));
             WaitFor(() => !CommonFunctions.IsConnectionStart && Calls("WriteInId").Count == 1);
             using HttpClient Client = new HttpClient();
 
             await Client.GetStringAsync(portal.Url + "/push/" + Serial + "?message=Hello");
-            WaitFor(() => File.ReadAllText(CommonFunctions.LogPath + "Developer.log").Contains("UpdateRoutine message : Hello"));
+            WaitFor(() => DeveloperLog().Contains("UpdateRoutine message : Hello"));
             Thread.Sleep(500);
             Assert.Empty(Triggered(portal));
 

@@ -120,6 +120,15 @@ namespace SignageApp.Tests
                 .Where(File.Exists).SelectMany(DecryptLines).ToArray();
         }
 
+        /// <summary>
+        /// Developer.log, or "" while the player holds it open for a write.
+        /// </summary>
+        protected static string DeveloperLog()
+        {
+            try { return File.ReadAllText(CommonFunctions.LogPath + "Developer.log"); }
+            catch (IOException) { return ""; }
+        }
+
         protected static void WaitFor(Func<bool> Condition, int Seconds = 20)
         {
             DateTime End = DateTime.Now.AddSeconds(Seconds);

@@ -20,7 +20,7 @@ namespace SignageApp.Tests
             Assert.Contains("Version: " + CommonFunctions.AppVersion + " - Build: " + CommonFunctions.BuildVersion, page.Markup);
             Assert.DoesNotContain("Slideshow will start in", page.Markup);
             Assert.True(CommonFunctions.IsNew);
-            Assert.Contains("Init Complete", File.ReadAllText(CommonFunctions.LogPath + "Developer.log"));
+            Assert.Contains("Init Complete", DeveloperLog());
         }
 
         [Fact]
