@@ -30,6 +30,7 @@ namespace SignageApp
             builder.Services.AddScoped<GoBack>();
 
             WebApplication app = builder.Build();
+            Directory.CreateDirectory(CommonFunctions.LogPath);
             Directory.CreateDirectory(CommonFunctions.SignagePath);
             app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(CommonFunctions.SignagePath) });
             app.UseAntiforgery();
