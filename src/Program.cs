@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.IO;
 using Microsoft.AspNetCore.Builder;
@@ -25,7 +26,13 @@ namespace SignageApp
             WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
             builder.WebHost.UseStaticWebAssets();
             CommonFunctions.Settings = builder.Configuration;
-            builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+            // A closed page's circuit goes soon, and with it its handlers on the player's static
+            // timers; a call to a page that no longer answers fails soon.
+            builder.Services.AddRazorComponents().AddInteractiveServerComponents(options =>
+            {
+                options.DisconnectedCircuitRetentionPeriod = TimeSpan.FromSeconds(10);
+                options.JSInteropDefaultCallTimeout = TimeSpan.FromSeconds(10);
+            });
             builder.Services.AddScoped<SignageAppService>();
             builder.Services.AddScoped<GoBack>();
 

@@ -317,6 +317,8 @@ namespace SignageApp.WebUI.Pages
             CommonFunctions.timr.Elapsed -= StartSlideshow;
             Timer_Parser.Elapsed -= Timer_Parser_Tick;
             Timer_Duration.Elapsed -= Timer_Duration_Tick;
+            // The template went with the page: the next page's first item writes it again.
+            HTMLTemplateFile = "";
             StateHasChanged();
         }
         private async Task CopyTextToClipboard()
@@ -703,7 +705,8 @@ namespace SignageApp.WebUI.Pages
                 }
                 else if (CommonFunctions.ParsedDay > 0)
                 {
-                    ParseTodayList();
+                    // A page that stops answering makes the command throw; the flag is still reset.
+                    try { ParseTodayList(); } catch (Exception ex) { AppOutputLogs.WriteDevLogs(ex.ToString()); }
                 }
             }
             CommonFunctions.SignageTimerStart = false;
