@@ -45,6 +45,39 @@ namespace SignageApp.Tests
         }
 
         [Fact]
+        public async Task IntervalTickStartsTheRoutineWhenItsTimeHasComeAndMovesTheNextOn()
+        {
+            await StartPortal();
+            StartPlayer();
+            CommonFunctions.IntervalConnectionStartTime = DateTime.Now.AddMinutes(-1);
+
+            CommonFunctions.Timer_Connection_Tick(null, null);
+
+            Assert.Equal("Interval", CommonFunctions.ObjConnectionThread.Name);
+            Assert.True(CommonFunctions.ObjConnectionThread.Join(TimeSpan.FromSeconds(20)));
+            Assert.True(File.Exists(CommonFunctions.DownloadPath + Serial + ".vxml"));
+            Assert.InRange(CommonFunctions.IntervalConnectionStartTime, DateTime.Now.AddMinutes(58), DateTime.Now.AddMinutes(60));
+
+            // Before its time, a tick starts nothing.
+            Thread Finished = CommonFunctions.ObjConnectionThread;
+            CommonFunctions.Timer_Connection_Tick(null, null);
+            Assert.Same(Finished, CommonFunctions.ObjConnectionThread);
+        }
+
+        [Fact]
+        public async Task CalledDownloadRunsTheSameSteps()
+        {
+            await StartPortal();
+            StartPlayer();
+
+            await new SignageAppService(Context.JSInterop.JSRuntime).DownloadAllSystemFiles(Context.JSInterop.JSRuntime);
+
+            Assert.True(File.Exists(CommonFunctions.DownloadPath + Serial + ".vevt"));
+            Assert.True(File.Exists(CommonFunctions.SignagePath + "sample2.png"));
+            Assert.True(CommonFunctions.RestartSignageChannel);
+        }
+
+        [Fact]
         public void UnreachablePortalFailsTheConnectionWithoutUpload()
         {
             StartPlayer();
