@@ -62,6 +62,16 @@ namespace SignageApp.Tests
             Thread Finished = CommonFunctions.ObjConnectionThread;
             CommonFunctions.Timer_Connection_Tick(null, null);
             Assert.Same(Finished, CommonFunctions.ObjConnectionThread);
+
+            // A routine still running past its download time limit is stopped.
+            Thread Running = new Thread(() => { try { Thread.Sleep(60000); } catch (ThreadInterruptedException) { } });
+            Running.Start();
+            CommonFunctions.ObjConnectionThread = Running;
+            CommonFunctions.IsConnectionStart = true;
+            CommonFunctions.ConnectionEndTime = DateTime.Now.AddMinutes(-1);
+            CommonFunctions.Timer_Connection_Tick(null, null);
+            Assert.Null(CommonFunctions.ObjConnectionThread);
+            Assert.True(Running.Join(TimeSpan.FromSeconds(5)));
         }
 
         [Fact]
