@@ -74,7 +74,7 @@ namespace SignageApp.Tests
             {
                 ["DataFolder"] = DataFolder, ["ServerURL"] = Url, ["SiteUrl"] = Url + "/"
             }).Build();
-            if (CommonFunctions.SysParam != null) { CommonFunctions.SysParam["ServerURL"] = Url; }
+            CommonFunctions.SysParam["ServerURL"] = Url;
         }
 
         /// <summary>
