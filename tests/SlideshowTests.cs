@@ -3,6 +3,8 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Bunit;
+using Microsoft.JSInterop;
 using SignageApp.Data;
 using Xunit;
 using Index = SignageApp.WebUI.Pages.Index;
@@ -52,6 +54,27 @@ namespace SignageApp.Tests
             string[] Media = Calls("RenderMediaFnc").Select(c => (string)c.Arguments[0]).ToArray();
             Assert.Contains("FName=\"sample1.png\"", Media[0]);
             Assert.Contains("FName=\"sample2.png\"", Media[1]);
+        }
+
+        [Fact]
+        public async Task ClosedPageStopsWithoutEndingThePlayerAndANewPagePlays()
+        {
+            Index page = StartPage("playfromlist \"1.v3u\" from \"00:00:00\" \"23:59:59\"");
+            bool Gone = false;
+            Context.JSInterop.SetupVoid(_ => Gone).SetException(new JSDisconnectedException("The circuit is gone."));
+            await page.StartSlideshow();
+            WaitFor(() => Calls("RenderMediaFnc").Count == 1);
+
+            // The page's circuit goes while the first item plays: the next item's call fails, and
+            // so do both retries of the catch blocks, which write the template again.
+            Gone = true;
+            WaitFor(() => Calls("WriteHTML").Count == 3);
+            await Context.DisposeComponentsAsync();
+            Gone = false;
+
+            await RenderPage().Instance.StartSlideshow();
+            WaitFor(() => Calls("RenderMediaFnc").Count == 3);
+            Assert.Equal(4, Calls("WriteHTML").Count);
         }
 
         [Fact]

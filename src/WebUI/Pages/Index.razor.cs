@@ -493,7 +493,7 @@ namespace SignageApp.WebUI.Pages
             }
         }
 
-        public async void CallMediaFnc(bool IsBlankPage, bool InvokeHTML)
+        public async Task CallMediaFnc(bool IsBlankPage, bool InvokeHTML)
         {
             try
             {
