@@ -141,11 +141,17 @@ namespace SignageApp.Tests
 
         public void Dispose()
         {
-            SignageAppService.StopConnectionThread(false);
             CommonFunctions.timr.Stop();
             CommonFunctions.timrTH.Stop();
             Index.Timer_Parser.Stop();
             Index.Timer_Duration.Stop();
+            // The stop only interrupts the routine, which goes on while it downloads (a download
+            // can take the interrupt for a failure): the test interrupts it until it ends, so that
+            // it writes into no later test's data folder.
+            Thread Routine = CommonFunctions.ObjConnectionThread;
+            SignageAppService.StopConnectionThread(false);
+            while (Routine != null && !Routine.Join(100))
+                Routine.Interrupt();
             Context.Dispose();
             portal?.DisposeAsync().AsTask().Wait();
         }
