@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using SignageApp.Data;
@@ -102,36 +101,26 @@ namespace SignageApp.Tests
         }
 
         [Fact]
-        public void ErrorAnswerMarksTheKeyInvalidAndKeepsTheLogs()
+        public async Task ErrorAnswerMarksTheKeyInvalidAndKeepsTheLogsUntilTheSerialIsRegistered()
         {
-            using HttpListener Listener = new HttpListener();
-            Listener.Prefixes.Add("http://127.0.0.1:5193/");
-            Listener.Start();
-            UseServer("http://127.0.0.1:5193");
+            Portal portal = await StartPortal();
+            string Registered = Path.Combine(portal.Content, "Sysparam", Serial + ".param");
+            File.Move(Registered, Registered + ".off");
             StartPlayer();
             SystemLogs.WriteDownloadRoutine_LogFile("kept");
-            Task Answers = Task.Run(() =>
-            {
-                // testconnection, then one "Error:" upload; then the portal goes away.
-                foreach (string Answer in new[] { "success", "Error: Invalid security key" })
-                {
-                    HttpListenerContext Request = Listener.GetContext();
-                    using (StreamWriter w = new StreamWriter(Request.Response.OutputStream)) { w.Write(Answer); }
-                }
-                Listener.Stop();
-            });
 
             Thread Routine = new Thread(SignageAppService.MakeConnection);
             Routine.Start();
-            Answers.Wait(TimeSpan.FromSeconds(10));
-            WaitFor(() => CommonFunctions.InvalidSecurityKey, 4);
+            WaitFor(() => CommonFunctions.InvalidSecurityKey, 10);
             Assert.Contains("Invalid security key", CommonFunctions.MakeConnectionLogString.ToString());
             Assert.Contains(DecryptLines(CommonFunctions.LogPath + "DwnldLst.log"), l => l.EndsWith("|kept"));
-
-            // The retry five seconds later meets no portal: the routine closes without downloading.
-            Assert.True(Routine.Join(TimeSpan.FromSeconds(15)));
-            Assert.False(CommonFunctions.IsConnectionStart);
             Assert.False(File.Exists(CommonFunctions.DownloadPath + Serial + ".vxml"));
+
+            // The serial registered on the portal, the retry five seconds later goes on to download.
+            File.Move(Registered + ".off", Registered);
+            Assert.True(Routine.Join(TimeSpan.FromSeconds(30)));
+            Assert.False(CommonFunctions.InvalidSecurityKey);
+            Assert.True(File.Exists(CommonFunctions.DownloadPath + Serial + ".vxml"));
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 // Stand-in for the signage portal, the server that commands the players (not the real portal).
 // It serves a content folder at the paths the player builds (ServerURL + "/" + folder + "/" + file),
 // with Last-Modified and 304 answers, answers testconnection.html with "success", keeps both log
-// uploads in the received folder and answers "success", and runs the SignalR hub "playerupdates".
+// uploads in the received folder and answers "success" (the system log upload only for a serial
+// whose Sysparam/<serial>.param it holds, else "Error: ..."), and runs the SignalR hub "playerupdates".
 // GET or POST /push/{serial}?message=UpdateRoutine sends ("portal", message) to the hub method
 // named by that serial.
 using System.IO;
@@ -12,6 +13,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using SignageApp.Data;
 
 namespace SignagePortal
 {
@@ -50,8 +52,17 @@ namespace SignagePortal
             });
 
             app.MapGet("/testconnection.html", () => "success");
-            app.MapPost("/postsignage_logs/index_new_signage_player.aspx", (HttpRequest request) => Receive(request, Path.Combine(ReceivedFolder, "SystemLogs.log")));
-            app.MapPost("/postsignage_logs/post_appoutput_log_np.aspx", (HttpRequest request) => Receive(request, Path.Combine(ReceivedFolder, "AppOutputLogs.log")));
+            app.MapPost("/postsignage_logs/index_new_signage_player.aspx", async (HttpRequest request) =>
+            {
+                string Body = await new StreamReader(request.Body).ReadToEndAsync();
+                // The first line, encrypted as every line, is "#PlayerSerialNumber=<serial>": a
+                // serial is known when the content holds its Sysparam/<serial>.param.
+                string Serial = AppCryptography.DecryptInString(SystemLogs.UniqueKeyForLogFiles, Body.Split('\n')[0].Trim()).Replace("#PlayerSerialNumber=", "");
+                if (!File.Exists(Path.Combine(ContentFolder, "Sysparam", Serial + ".param")))
+                    return "Error: serial " + Serial + " is not registered";
+                return await Receive(Body, Path.Combine(ReceivedFolder, "SystemLogs.log"));
+            });
+            app.MapPost("/postsignage_logs/post_appoutput_log_np.aspx", async (HttpRequest request) => await Receive(await new StreamReader(request.Body).ReadToEndAsync(), Path.Combine(ReceivedFolder, "AppOutputLogs.log")));
 
             app.MapHub<PlayerUpdatesHub>("/playerupdates");
             app.MapMethods("/push/{serial}", new[] { "GET", "POST" }, async (string serial, string message, IHubContext<PlayerUpdatesHub> hub) =>
@@ -62,9 +73,8 @@ namespace SignagePortal
             return app;
         }
 
-        private static async Task<string> Receive(HttpRequest request, string FilePath)
+        private static async Task<string> Receive(string Body, string FilePath)
         {
-            string Body = await new StreamReader(request.Body).ReadToEndAsync();
             await File.AppendAllTextAsync(FilePath, Body);
             return "success";
         }
