@@ -14,6 +14,7 @@ using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using SignageApp.Data;
+using SignageApp.Stubs;
 
 namespace SignagePortal
 {
@@ -34,6 +35,8 @@ namespace SignagePortal
         /// </summary>
         public static WebApplication Build(string[] args)
         {
+            // The player's log classes, which read the upload, ask Xamarin.Forms for the platform.
+            DesktopPlatformServices.Install();
             WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
             builder.Services.AddSignalR();
             WebApplication app = builder.Build();
