@@ -72,6 +72,11 @@ namespace SignageApp.Tests
             await Context.DisposeComponentsAsync();
             Gone = false;
 
+            // A tick of the closed page that its Dispose could not take off the timer plays nothing.
+            CommonFunctions.IsPlaying = false;
+            page.Timer_Parser_Tick(null, null);
+            Assert.Equal(2, Calls("RenderMediaFnc").Count);
+
             await RenderPage().Instance.StartSlideshow();
             WaitFor(() => Calls("RenderMediaFnc").Count == 3);
             Assert.Equal(4, Calls("WriteHTML").Count);

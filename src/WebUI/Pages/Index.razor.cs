@@ -36,6 +36,7 @@ namespace SignageApp.WebUI.Pages
         public static System.Timers.Timer Timer_Duration = new System.Timers.Timer(250);
         private HubConnection hubConnection;
         bool isFirst = true;
+        bool isDisposed = false;
 
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
@@ -319,6 +320,7 @@ namespace SignageApp.WebUI.Pages
             Timer_Duration.Elapsed -= Timer_Duration_Tick;
             // The template went with the page: the next page's first item writes it again.
             HTMLTemplateFile = "";
+            isDisposed = true;
             StateHasChanged();
         }
         private async Task CopyTextToClipboard()
@@ -649,6 +651,9 @@ namespace SignageApp.WebUI.Pages
         }
         public void Timer_Parser_Tick(object sender, EventArgs e)
         {
+            // Handlers added and taken off at once by two pages can be lost: a closed page's tick
+            // that is still on the timer takes itself off.
+            if (isDisposed) { Timer_Parser.Elapsed -= Timer_Parser_Tick; return; }
             // CallMediaFnc sets InvokeHTML once the media has been handed to the page. Only then
             // does the duration countdown start, so a slow render does not eat into the item's
             // play time. A PlayDuration of -1 means nothing is timed, and the item stays until
