@@ -50,7 +50,10 @@ namespace SignageApp.Tests
             Assert.True(File.Exists(CommonFunctions.DownloadPath + "Update/SignagePlayer.exe"));
             Assert.Contains(UpdateLines(portal), l => l.EndsWith("|SUCCESS:'RenvoLor Signage' New Version"));
 
+            // The page's own routine ends before the click: its log upload, which clears the logs
+            // after it has read them, would drop a line written meanwhile.
             var page = RenderPage();
+            CommonFunctions.ObjConnectionThread.Join();
             var Banner = page.Find("#UpdateOverlay");
             Assert.Equal("display:", Banner.GetAttribute("style"));
             await Banner.ClickAsync(new Microsoft.AspNetCore.Components.Web.MouseEventArgs());
