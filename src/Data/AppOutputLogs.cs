@@ -77,20 +77,7 @@ namespace SignageApp.Data
             // Sends the body with the first request instead of waiting for a "100 Continue" reply.
             System.Net.ServicePointManager.Expect100Continue = false;
             WebClient wc = new WebClient();
-            if (CommonFunctions.SysParam["ProxyIP"] != null && CommonFunctions.SysParam["ProxyIP"] != "")
-            {
-                // Port 3128 is used when ProxyPort is empty or "0".
-                int iProxyPort = 3128;
-                if (CommonFunctions.SysParam["ProxyPort"] != "" && CommonFunctions.SysParam["ProxyPort"] != "0")
-                    iProxyPort = int.Parse(CommonFunctions.SysParam["ProxyPort"]);
-                WebProxy proxy = new WebProxy(CommonFunctions.SysParam["ProxyIP"], iProxyPort);
-                // Credentials are set only when both the user name and the password are non-empty.
-                if (CommonFunctions.SysParam["ProxyUserName"] != null && CommonFunctions.SysParam["ProxyUserName"] != "" && CommonFunctions.SysParam["ProxyPassword"] != null && CommonFunctions.SysParam["ProxyPassword"] != "")
-                {
-                    proxy.Credentials = new NetworkCredential(CommonFunctions.SysParam["ProxyUserName"], CommonFunctions.SysParam["ProxyPassword"]);
-                }
-                wc.Proxy = proxy;
-            }
+            wc.Proxy = CommonFunctions.GetProxy() ?? wc.Proxy;
             wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
             // Trim('/') removes slashes at both ends of ServerURL, so exactly one slash joins it
             // to the path.

@@ -333,6 +333,23 @@ namespace SignageApp.Data
         }
 
         /// <summary>
+        /// The proxy that the parameters name in ProxyIP, or null when they name none. Port 3128
+        /// is used when ProxyPort is empty or "0". Credentials are set only when both the user
+        /// name and the password are non-empty.
+        /// </summary>
+        public static WebProxy GetProxy()
+        {
+            if (SysParam["ProxyIP"] == null || SysParam["ProxyIP"] == "") { return null; }
+            int iProxyPort = 3128;
+            if (SysParam["ProxyPort"] != "" && SysParam["ProxyPort"] != "0")
+                iProxyPort = int.Parse(SysParam["ProxyPort"]);
+            WebProxy proxy = new WebProxy(SysParam["ProxyIP"], iProxyPort);
+            if (SysParam["ProxyUserName"] != null && SysParam["ProxyUserName"] != "" && SysParam["ProxyPassword"] != null && SysParam["ProxyPassword"] != "")
+                proxy.Credentials = new NetworkCredential(SysParam["ProxyUserName"], SysParam["ProxyPassword"]);
+            return proxy;
+        }
+
+        /// <summary>
         /// HTTP GET. With SaveFilePath "" the answer's text is returned, else the body is saved
         /// there (with the server's Last-Modified time) and "Success" is returned. With CheckNewer
         /// and a local copy, only a newer copy is asked for. Failures come back as "Error: ...".
@@ -342,16 +359,7 @@ namespace SignageApp.Data
             try
             {
                 HttpWebRequest Request = (HttpWebRequest)WebRequest.Create(URL);
-                if (SysParam["ProxyIP"] != null && SysParam["ProxyIP"] != "")
-                {
-                    int iProxyPort = 3128;
-                    if (SysParam["ProxyPort"] != "" && SysParam["ProxyPort"] != "0")
-                        iProxyPort = int.Parse(SysParam["ProxyPort"]);
-                    WebProxy proxy = new WebProxy(SysParam["ProxyIP"], iProxyPort);
-                    if (SysParam["ProxyUserName"] != null && SysParam["ProxyUserName"] != "" && SysParam["ProxyPassword"] != null && SysParam["ProxyPassword"] != "")
-                        proxy.Credentials = new NetworkCredential(SysParam["ProxyUserName"], SysParam["ProxyPassword"]);
-                    Request.Proxy = proxy;
-                }
+                Request.Proxy = GetProxy() ?? Request.Proxy;
                 if (CheckNewer && SaveFilePath != "" && File.Exists(SaveFilePath))
                     Request.IfModifiedSince = File.GetLastWriteTime(SaveFilePath);
 

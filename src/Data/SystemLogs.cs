@@ -200,19 +200,7 @@ namespace SignageApp.Data
             Byte[] ResponseData = null;
             System.Net.ServicePointManager.Expect100Continue = false;
             WebClient wc = new System.Net.WebClient();
-            if (CommonFunctions.SysParam["ProxyIP"] != null && CommonFunctions.SysParam["ProxyIP"] != "")
-            {
-                int iProxyPort = 3128;
-                if (CommonFunctions.SysParam["ProxyPort"] != "" && CommonFunctions.SysParam["ProxyPort"] != "0")
-                    iProxyPort = int.Parse(CommonFunctions.SysParam["ProxyPort"]);
-                WebProxy proxy = new WebProxy(CommonFunctions.SysParam["ProxyIP"], iProxyPort);
-                if (CommonFunctions.SysParam["ProxyUserName"] != null && CommonFunctions.SysParam["ProxyUserName"] != ""
-                    && CommonFunctions.SysParam["ProxyPassword"] != null && CommonFunctions.SysParam["ProxyPassword"] != "")
-                {
-                    proxy.Credentials = new NetworkCredential(CommonFunctions.SysParam["ProxyUserName"], CommonFunctions.SysParam["ProxyPassword"]);
-                }
-                wc.Proxy = proxy;
-            }
+            wc.Proxy = CommonFunctions.GetProxy() ?? wc.Proxy;
             wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
             string url = CommonFunctions.SysParam["ServerURL"].Trim('/') + "/postsignage_logs/index_new_signage_player.aspx";
             try
