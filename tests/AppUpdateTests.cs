@@ -40,8 +40,7 @@ namespace SignageApp.Tests
         public async Task NewerPackageIsStagedFlaggedShownAndHandedToTheOS()
         {
             Portal portal = await StartPortal();
-            InstallSampleParam();
-            new SignageAppService(Context.JSInterop.JSRuntime).Init();
+            StartPlayer();
             Zip(Path.Combine(portal.Content, Serial + "_Signage.zip"), ("SignagePlayer.exe", ManagedExe("9.1.0.0")));
 
             SignageAppService.MakeConnection();

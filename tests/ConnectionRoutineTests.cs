@@ -10,12 +10,6 @@ namespace SignageApp.Tests
 {
     public class ConnectionRoutineTests : PlayerTest
     {
-        private void StartPlayer()
-        {
-            InstallSampleParam();
-            new SignageAppService(Context.JSInterop.JSRuntime).Init();
-        }
-
         [Fact]
         public async Task RoutineDownloadsThePortalsFilesAndUploadsTheLog()
         {

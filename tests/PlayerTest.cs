@@ -88,11 +88,25 @@ namespace SignageApp.Tests
         }
 
         /// <summary>
+        /// A file of the portal stand-in's sample content, as copied beside the tests.
+        /// </summary>
+        protected static string Content(string Folder, string FileName) => Path.Combine(AppContext.BaseDirectory, "portal-content", Folder, FileName);
+
+        /// <summary>
         /// The sample serial's .param in the download folder, as a player of that serial has it.
         /// </summary>
         protected void InstallSampleParam(string Extra = "")
         {
-            File.WriteAllText(CommonFunctions.DownloadPath + Serial + ".param", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "portal-content", "Sysparam", Serial + ".param")) + Extra);
+            File.WriteAllText(CommonFunctions.DownloadPath + Serial + ".param", File.ReadAllText(Content("Sysparam", Serial + ".param")) + Extra);
+        }
+
+        /// <summary>
+        /// A player of the sample serial, started as the page's service starts it.
+        /// </summary>
+        protected void StartPlayer()
+        {
+            InstallSampleParam();
+            new SignageAppService(Context.JSInterop.JSRuntime).Init();
         }
 
         protected IRenderedComponent<Index> RenderPage()

@@ -13,8 +13,6 @@ namespace SignageApp.Tests
 {
     public class SlideshowTests : PlayerTest
     {
-        private static string Content(string Folder, string FileName) => Path.Combine(AppContext.BaseDirectory, "portal-content", Folder, FileName);
-
         /// <summary>
         /// The sample content on disk, as the connection routine leaves it, with one-second items
         /// and the given lines as today's schedule.
