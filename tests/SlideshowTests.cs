@@ -81,6 +81,40 @@ namespace SignageApp.Tests
         }
 
         [Fact]
+        public void ParserTickArmsAFractionalDurationAndAFailingItemLeavesTheSchedulerRunning()
+        {
+            Index page = StartPage();
+            // A 32-second video plays 32.45 s: in milliseconds not a whole double.
+            CommonFunctions.IsPlaying = CommonFunctions.InvokeHTML = true;
+            CommonFunctions.PlayDuration = 32.45;
+            page.Timer_Parser_Tick(null, null);
+            Assert.Equal(32450, Index.Timer_Duration.Interval);
+            Assert.True(Index.Timer_Duration.Enabled);
+
+            // A playlist whose template name is not a number throws while it is parsed.
+            File.Copy(CommonFunctions.SignagePath + "7.html", CommonFunctions.SignagePath + "main.html");
+            CommonFunctions.objXmlDoc.SelectSingleNode("/Signage/VP/SS[@Id='1']").Attributes["TMP"].Value = "main.html";
+            Schedule("playfromlist \"1.v3u\" from \"00:00:00\" \"23:59:59\"");
+            CommonFunctions.IsPlaying = false;
+            CommonFunctions.ParsedDay = DateTime.Now.Day;
+            page.Timer_Parser_Tick(null, null);
+            Assert.False(CommonFunctions.SignageTimerStart);
+        }
+
+        [Fact]
+        public async Task FailingSlideshowCallIsRetriedOnceWithTheTemplateWrittenAgain()
+        {
+            Index page = StartPage();
+            Index.HTMLTemplateFile = "7.html";
+            Context.JSInterop.SetupVoid("RenderSlideShowProperties", _ => true).SetException(new JSException("zone_2 has no slideshow"));
+
+            await page.CallSSFnc();
+
+            Assert.Equal(2, Calls("RenderSlideShowProperties").Count);
+            Assert.Single(Calls("WriteHTML"));
+        }
+
+        [Fact]
         public void WaitUntilAheadHoldsTheDefaultPage()
         {
             Index page = StartPage();

@@ -37,6 +37,7 @@ namespace SignageApp.WebUI.Pages
         private HubConnection hubConnection;
         bool isFirst = true;
         bool isDisposed = false;
+        bool IsSSRetry = false;
 
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
@@ -478,8 +479,10 @@ namespace SignageApp.WebUI.Pages
             catch (Exception e)
             {
                 // If the slideshow call fails, the template is written again from disk and the
-                // whole render is retried through RunIt, which calls CallSSFnc again.
+                // whole render is retried once through RunIt, which calls CallSSFnc again. A retry
+                // that fails as well is only logged.
                 AppOutputLogs.WriteDevLogs(e.ToString());
+                if (IsSSRetry) return;
                 CommonFunctions.IsBlankPage = false;
 
                 string TempFilePath = CommonFunctions.TempPath + "temp_" + HTMLTemplateFile;
@@ -491,7 +494,9 @@ namespace SignageApp.WebUI.Pages
                 File.WriteAllText(TempFilePath, FileContent);
                 await WriteHTMLOnSignage(FileContent);
 
+                IsSSRetry = true;
                 await RunIt();
+                IsSSRetry = false;
             }
         }
 
@@ -664,8 +669,8 @@ namespace SignageApp.WebUI.Pages
                 {
                     // PlayDuration is in seconds and the timer wants milliseconds. For example, a
                     // video whose Duration is 10 becomes 10.45 in SetDuration, so this sets 10450
-                    // ms.
-                    Timer_Duration.Interval = int.Parse((CommonFunctions.PlayDuration * 1000).ToString());
+                    // ms. The product is rounded: 32.45 * 1000 is 32450.000000000004.
+                    Timer_Duration.Interval = Math.Round(CommonFunctions.PlayDuration * 1000);
                     Timer_Duration.Start();
                 }
                 // Clearing the flag makes each rendered item arm the duration timer exactly once,
@@ -674,47 +679,54 @@ namespace SignageApp.WebUI.Pages
             }
 
             // System.Timers ticks run on pool threads and can overlap when parsing or playback
-            // takes longer than 200 ms. The flag lets only one tick do the work at a time. Every
-            // path below this point must reset it, or the scheduler stops for good.
+            // takes longer than 200 ms. The flag lets only one tick do the work at a time. The
+            // finally resets it on every path, or the scheduler would stop for good.
             if (CommonFunctions.SignageTimerStart)
                 return;
 
             CommonFunctions.SignageTimerStart = true;
 
-            // A new event list takes priority over everything else. The current item is stopped
-            // and logged, PlayDuration is cleared so no countdown is pending, and the list is
-            // parsed before any command runs.
-            if (CommonFunctions.RestartSignageChannel)
+            try
             {
-                CommonFunctions.WriteLine("Signage|New EventList Detected");
-                CommonFunctions.RestartSignageChannel = false;
-                CommonFunctions.WriteLine("Signage|Stop Playing...");
-                CommonFunctions.PlayDuration = -1;
-                StopPlayingAndLogIt(true);
-                CommonFunctions.ParsedDay = ParseEventList();
-                CommonFunctions.SignageTimerStart = false;
-                return;
-            }
-
-            if (!CommonFunctions.IsPlaying)
-            {
-                // ParsedDay is the day number returned by ParseEventList. When the calendar day
-                // changes and nothing is playing, the event file is parsed again for the new day.
-                // A ParsedDay of 0 (no file, or paused) matches neither branch, so nothing plays
-                // until RestartSignageChannel is raised.
-                if (CommonFunctions.ParsedDay != GetDateTimeInDate().Day && CommonFunctions.ParsedDay > 0)
+                // A new event list takes priority over everything else. The current item is stopped
+                // and logged, PlayDuration is cleared so no countdown is pending, and the list is
+                // parsed before any command runs.
+                if (CommonFunctions.RestartSignageChannel)
                 {
+                    CommonFunctions.WriteLine("Signage|New EventList Detected");
+                    CommonFunctions.RestartSignageChannel = false;
+                    CommonFunctions.WriteLine("Signage|Stop Playing...");
+                    CommonFunctions.PlayDuration = -1;
+                    StopPlayingAndLogIt(true);
                     CommonFunctions.ParsedDay = ParseEventList();
                     CommonFunctions.SignageTimerStart = false;
                     return;
                 }
-                else if (CommonFunctions.ParsedDay > 0)
+
+                if (!CommonFunctions.IsPlaying)
                 {
-                    // A page that stops answering makes the command throw; the flag is still reset.
-                    try { ParseTodayList(); } catch (Exception ex) { AppOutputLogs.WriteDevLogs(ex.ToString()); }
+                    // ParsedDay is the day number returned by ParseEventList. When the calendar day
+                    // changes and nothing is playing, the event file is parsed again for the new day.
+                    // A ParsedDay of 0 (no file, or paused) matches neither branch, so nothing plays
+                    // until RestartSignageChannel is raised.
+                    if (CommonFunctions.ParsedDay != GetDateTimeInDate().Day && CommonFunctions.ParsedDay > 0)
+                    {
+                        CommonFunctions.ParsedDay = ParseEventList();
+                        CommonFunctions.SignageTimerStart = false;
+                        return;
+                    }
+                    else if (CommonFunctions.ParsedDay > 0)
+                    {
+                        // A page that stops answering makes the command throw; the flag is still reset.
+                        try { ParseTodayList(); } catch (Exception ex) { AppOutputLogs.WriteDevLogs(ex.ToString()); }
+                    }
                 }
+                CommonFunctions.SignageTimerStart = false;
             }
-            CommonFunctions.SignageTimerStart = false;
+            finally
+            {
+                CommonFunctions.SignageTimerStart = false;
+            }
         }
 
         public int ParseEventList()
