@@ -214,6 +214,9 @@ namespace SignageApp.WebUI.Pages
         }
         public async System.Threading.Tasks.Task ReIntSignalR()
         {
+            // A closed page builds no new connection; the connection replaced is let go.
+            if (isDisposed) return;
+            _ = hubConnection?.DisposeAsync();
             hubConnection = new HubConnectionBuilder()
             .WithUrl(CommonFunctions.GetNewSiteUrl() + "playerupdates")
             .WithAutomaticReconnect()
@@ -275,7 +278,7 @@ namespace SignageApp.WebUI.Pages
           .Build();
 
             // Reconnecting uses ReIntSignalR, which builds a new connection. The connection built
-            // here is replaced.
+            // here is replaced and disposed.
             hubConnection.Closed += async (exception) =>
             {
                 try
@@ -315,13 +318,15 @@ namespace SignageApp.WebUI.Pages
         }
         public void Dispose()
         {
-            // A page that is closed stops its handlers on the shared static timers.
+            // A page that is closed stops its handlers on the shared static timers and its hub
+            // connection.
             CommonFunctions.timr.Elapsed -= StartSlideshow;
             Timer_Parser.Elapsed -= Timer_Parser_Tick;
             Timer_Duration.Elapsed -= Timer_Duration_Tick;
             // The template went with the page: the next page's first item writes it again.
             HTMLTemplateFile = "";
             isDisposed = true;
+            _ = hubConnection?.DisposeAsync();
             StateHasChanged();
         }
         private async Task CopyTextToClipboard()
@@ -1362,9 +1367,8 @@ namespace SignageApp.WebUI.Pages
                     // This value is overwritten on the next line before it is read.
                     DateTime datetime = CommonFunctions.DateTimeParse("01/01/1900 00:00:00", "MM/dd/yyyy HH:mm:ss");
                     datetime = CommonFunctions.DateTimeParse(CommonFunctions.GetDate() + " " + arrLine[2].Trim('"'));
-                    // A time that could not be parsed is detected by its text form containing
-                    // "1/1/0001 ". That text depends on the current culture's date format.
-                    if (datetime.ToString().IndexOf("1/1/0001 ") >= 0)
+                    // A time that could not be parsed leaves the parse at DateTime.MinValue.
+                    if (datetime == DateTime.MinValue)
                         break;
                     ret = true;
                     break;
@@ -1373,7 +1377,7 @@ namespace SignageApp.WebUI.Pages
                         break;
                     DateTime datetime1 = CommonFunctions.DateTimeParse("01/01/1900 00:00:00", "MM/dd/yyyy HH:mm:ss");
                     datetime1 = CommonFunctions.DateTimeParse(CommonFunctions.GetDate() + " " + arrLine[4].Trim('"'));
-                    if (datetime1.ToString().IndexOf("1/1/0001 ") >= 0)
+                    if (datetime1 == DateTime.MinValue)
                         break;
                     ret = true;
                     break;
