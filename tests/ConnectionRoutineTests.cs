@@ -118,6 +118,30 @@ namespace SignageApp.Tests
         }
 
         [Fact]
+        public async Task RoutineStoppedAtItsTimeLimitLetsTheNextIntervalRun()
+        {
+            Portal portal = await StartPortal();
+            string Registered = Path.Combine(portal.Content, "Sysparam", Serial + ".param");
+            File.Move(Registered, Registered + ".off");
+            StartPlayer();
+            SignageAppService.StartConnectionThread("Manually", false);
+            WaitFor(() => CommonFunctions.InvalidSecurityKey, 10);
+
+            // Stopped while it waits to try again, the routine no longer holds the connection.
+            Thread Stopped = CommonFunctions.ObjConnectionThread;
+            CommonFunctions.ConnectionEndTime = DateTime.Now.AddMinutes(-1);
+            CommonFunctions.Timer_Connection_Tick(null, null);
+            Assert.True(Stopped.Join(TimeSpan.FromSeconds(5)));
+            Assert.False(CommonFunctions.IsConnectionStart);
+
+            File.Move(Registered + ".off", Registered);
+            CommonFunctions.IntervalConnectionStartTime = DateTime.Now.AddMinutes(-1);
+            CommonFunctions.Timer_Connection_Tick(null, null);
+            Assert.True(CommonFunctions.ObjConnectionThread.Join(TimeSpan.FromSeconds(30)));
+            Assert.True(File.Exists(CommonFunctions.DownloadPath + Serial + ".vxml"));
+        }
+
+        [Fact]
         public async Task DiskLimitFreesFiveArchivedFilesAndStopsTheDownload()
         {
             await StartPortal();

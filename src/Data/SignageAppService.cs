@@ -777,35 +777,35 @@ namespace SignageApp.Data
                 CommonFunctions.WriteLogForUpdate();
 
                 CommonFunctions.DownloadSystemFiles(".param", "Sysparam");
-                Task.Delay(100);
+                Thread.Sleep(100);
 
                 // Check : Is setting file exist
                 if (!CommonFunctions.InvalidSecurityKey)
                 {
                     CommonFunctions.JSRuntime.InvokeVoidAsync("WriteInId", "LocClassId", CommonFunctions.SysParam["SubscriberName"] + " - " + CommonFunctions.SysParam["LocationName"]);
-                    Task.Delay(100);
+                    Thread.Sleep(100);
 
                     CommonFunctions.JSRuntime.InvokeVoidAsync("ShowThisById", "HiddenSS");
-                    Task.Delay(100);
+                    Thread.Sleep(100);
                 }
 
                 CommonFunctions.DownloadSystemFiles(".vxml", "VisualXML");
-                Task.Delay(100);
+                Thread.Sleep(100);
 
                 bool RtnA = CommonFunctions.DownloadSystemFiles(".vevt", "VisualEventList");
-                Task.Delay(100);
+                Thread.Sleep(100);
 
                 if (RtnA) { CommonFunctions.MenuLog("\tEvent lists updated."); } else { CommonFunctions.MenuLog("\tUpdate event lists FAILED"); }
-                Task.Delay(100);
+                Thread.Sleep(100);
 
                 CommonFunctions.DownloadSystemFiles(".vdnld", "Downloadlist");
-                Task.Delay(100);
+                Thread.Sleep(100);
 
                 CommonFunctions.IsUpdateAvailable = DownloadApplication().Result;
 
                 PrepareAndUploadLogs(false);
 
-                Task.Delay(4000);
+                Thread.Sleep(4000);
 
                 if (DownloadFiles(CommonFunctions.DownloadAvailableFlag))
                 {
@@ -818,6 +818,7 @@ namespace SignageApp.Data
             catch (Exception ex)
             {
                 WriteException(ex.ToString());
+                ConnectionClosed();
             }
         }
 
