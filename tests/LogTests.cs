@@ -70,6 +70,8 @@ namespace SignageApp.Tests
         [Fact]
         public void FailedUploadKeepsTheLogs()
         {
+            // The first upload, before any output is written, has nothing to send.
+            AppOutputLogs.PrepareAndUploadLogs();
             CommonFunctions.IsWriteLogFile = true;
             SystemLogs.WriteDownloadRoutine_LogFile("kept");
             CommonFunctions.WriteLine("Test|kept output");

@@ -18,9 +18,7 @@ namespace SignageApp.Data
 
             try
             {
-                System.IO.FileStream fileWriteStrm;
-
-                fileWriteStrm = new System.IO.FileStream(FilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                using System.IO.FileStream fileWriteStrm = new System.IO.FileStream(FilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                 fileWriteStrm.Write(EncryptedFileContent, 0, EncryptedFileContent.Length);
 
                 fileWriteStrm.Close();
@@ -140,6 +138,8 @@ namespace SignageApp.Data
                 }
                 catch (Exception Ex)
                 {
+                    // A wrong key or damaged data: nothing of it is returned.
+                    return "";
                 }
 
                 DecryptionStrm = null;
@@ -202,6 +202,8 @@ namespace SignageApp.Data
                 }
                 catch (Exception Ex)
                 {
+                    // A wrong key or damaged data: nothing of it is returned.
+                    return "";
                 }
 
                 DecryptionStrm = null;

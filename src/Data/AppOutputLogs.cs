@@ -56,7 +56,8 @@ namespace SignageApp.Data
             // Moves AppOutput.log into the temp file first, so the read below sees every line not
             // yet uploaded.
             AppendOldAppOutputLogs();
-            string str = System.IO.File.ReadAllText(CommonFunctions.LogPath + "AppOutput_temp.log");
+            // With no AppOutput.log yet, the move made no temp file either.
+            string str = System.IO.File.Exists(CommonFunctions.LogPath + "AppOutput_temp.log") ? System.IO.File.ReadAllText(CommonFunctions.LogPath + "AppOutput_temp.log") : "";
             if (str != "")
             {
                 // Strips trailing CR and LF characters so AppendLine adds exactly one line break.

@@ -218,16 +218,23 @@ namespace SignageApp.Data
             AppOutputLogs.WriteDevLogs(str);
         }
 
+        /// <summary>
+        /// One download at a time: the routine's thread and a page's call share the lists below.
+        /// </summary>
         public static bool DownloadFiles(bool DownloadAvailableFlag)
         {
-            ArchiveFiles = new NameValueCollection();
-            DownloadableFiles = new NameValueCollection();
-            ErrorFiles = new NameValueCollection();
-            PrepareGetList();
-            DownloadFromGetList();
-            ReleaseMemory();
+            lock (DownloadLock)
+            {
+                ArchiveFiles = new NameValueCollection();
+                DownloadableFiles = new NameValueCollection();
+                ErrorFiles = new NameValueCollection();
+                PrepareGetList();
+                DownloadFromGetList();
+                ReleaseMemory();
+            }
             return true;
         }
+        private static readonly object DownloadLock = new object();
         private static NameValueCollection ArchiveFiles;
         private static NameValueCollection DownloadableFiles;
         private static NameValueCollection ErrorFiles;
@@ -954,7 +961,7 @@ namespace SignageApp.Data
             ZipFile zf = null;
             try
             {
-                FileStream fs = File.OpenRead(archiveFilenameIn);
+                using FileStream fs = File.OpenRead(archiveFilenameIn);
                 zf = new ZipFile(fs);
 
                 foreach (ZipEntry zipEntry in zf)
@@ -968,7 +975,7 @@ namespace SignageApp.Data
 
                     // 4K is optimum
                     byte[] buffer = new byte[4096];
-                    Stream zipStream = zf.GetInputStream(zipEntry);
+                    using Stream zipStream = zf.GetInputStream(zipEntry);
 
                     // Manipulate the output filename here as desired.
                     String fullZipToPath = Path.Combine(outFolder, entryFileName);
@@ -1087,11 +1094,11 @@ namespace SignageApp.Data
                 CommonFunctions.WriteLine("InstallUpdates|file not found in temp folder");
             }
 
-            if (File.Exists(Path.Combine(DestinationPath, CommonFunctions.SerialNumber, ".apk")))
+            if (File.Exists(Path.Combine(DestinationPath, CommonFunctions.SerialNumber + ".apk")))
             {
                 try
                 {
-                    File.Delete(Path.Combine(DestinationPath, CommonFunctions.SerialNumber, ".apk"));
+                    File.Delete(Path.Combine(DestinationPath, CommonFunctions.SerialNumber + ".apk"));
                 }
                 catch (Exception ex)
                 {
