@@ -94,13 +94,22 @@ namespace SignageApp.Tests
             Assert.Contains(DecryptLines(CommonFunctions.LogPath + "DwnldLst.log"), l => l.EndsWith("|kept"));
         }
 
-        [Fact]
-        public async Task ErrorAnswerMarksTheKeyInvalidAndKeepsTheLogsUntilTheSerialIsRegistered()
+        /// <summary>
+        /// A player of a serial that the portal holds no .param for; returns the path to put it back.
+        /// </summary>
+        private async Task<string> StartUnregisteredPlayer()
         {
             Portal portal = await StartPortal();
             string Registered = Path.Combine(portal.Content, "Sysparam", Serial + ".param");
             File.Move(Registered, Registered + ".off");
             StartPlayer();
+            return Registered;
+        }
+
+        [Fact]
+        public async Task ErrorAnswerMarksTheKeyInvalidAndKeepsTheLogsUntilTheSerialIsRegistered()
+        {
+            string Registered = await StartUnregisteredPlayer();
             SystemLogs.WriteDownloadRoutine_LogFile("kept");
 
             Thread Routine = new Thread(SignageAppService.MakeConnection);
@@ -120,10 +129,7 @@ namespace SignageApp.Tests
         [Fact]
         public async Task RoutineStoppedAtItsTimeLimitLetsTheNextIntervalRun()
         {
-            Portal portal = await StartPortal();
-            string Registered = Path.Combine(portal.Content, "Sysparam", Serial + ".param");
-            File.Move(Registered, Registered + ".off");
-            StartPlayer();
+            string Registered = await StartUnregisteredPlayer();
             SignageAppService.StartConnectionThread("Manually", false);
             WaitFor(() => CommonFunctions.InvalidSecurityKey, 10);
 
