@@ -704,7 +704,6 @@ namespace SignageApp.WebUI.Pages
                     CommonFunctions.PlayDuration = -1;
                     StopPlayingAndLogIt(true);
                     CommonFunctions.ParsedDay = ParseEventList();
-                    CommonFunctions.SignageTimerStart = false;
                     return;
                 }
 
@@ -717,16 +716,14 @@ namespace SignageApp.WebUI.Pages
                     if (CommonFunctions.ParsedDay != GetDateTimeInDate().Day && CommonFunctions.ParsedDay > 0)
                     {
                         CommonFunctions.ParsedDay = ParseEventList();
-                        CommonFunctions.SignageTimerStart = false;
                         return;
                     }
                     else if (CommonFunctions.ParsedDay > 0)
                     {
-                        // A page that stops answering makes the command throw; the flag is still reset.
+                        // A page that stops answering makes the command throw; the error is logged.
                         try { ParseTodayList(); } catch (Exception ex) { AppOutputLogs.WriteDevLogs(ex.ToString()); }
                     }
                 }
-                CommonFunctions.SignageTimerStart = false;
             }
             finally
             {
