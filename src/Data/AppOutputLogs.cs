@@ -85,7 +85,7 @@ namespace SignageApp.Data
             string url = CommonFunctions.SysParam["ServerURL"].Trim('/') + "/postsignage_logs/post_appoutput_log_np.aspx";
             try
             {
-                ResponseData = (Byte[])wc.UploadData(url, "POST", PostData);
+                ResponseData = wc.UploadData(url, "POST", PostData);
                 wc = null;
             }
             catch (Exception ex)

@@ -205,7 +205,7 @@ namespace SignageApp.Data
             string url = CommonFunctions.SysParam["ServerURL"].Trim('/') + "/postsignage_logs/index_new_signage_player.aspx";
             try
             {
-                ResponseData = (Byte[])wc.UploadData(url, "POST", PostData);
+                ResponseData = wc.UploadData(url, "POST", PostData);
             }
             catch (Exception ex)
             {

@@ -78,7 +78,7 @@ namespace SignageApp.WebUI.Pages
             __builder.OpenElement(30, "div");
             __builder.AddAttribute(31, "id", "UpdateOverlay");
             __builder.AddAttribute(32, "class", "UpdateOverlay2");
-            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(33, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(PopupInstaller)));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(33, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(PopupInstaller)));
             // The update banner is shown only while an app update is flagged as available.
             __builder.AddAttribute(34, "style", "display:" + (CommonFunctions.IsUpdateAvailable ? "" : "none"));
             __builder.AddMarkupContent(35, "\r\n    Update is Available. Click here to Install.\r\n");
@@ -119,14 +119,14 @@ namespace SignageApp.WebUI.Pages
             __builder.OpenElement(63, "button");
             __builder.AddAttribute(64, "id", "HiddenSS");
             __builder.AddAttribute(65, "class", "btn btn-primary m-3");
-            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(66, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(StartSlideshow)));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(66, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(StartSlideshow)));
             __builder.AddAttribute(67, "style", "margin-top:2.3% !important;display:none");
             __builder.AddContent(68, "Click Here to Start");
             __builder.CloseElement();
             __builder.AddMarkupContent(69, "\r\n        ");
             __builder.OpenElement(70, "div");
             __builder.AddAttribute(71, "class", "SNClass");
-            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(72, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(CopyTextToClipboard)));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(72, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(CopyTextToClipboard)));
             __builder.AddContent(73, "S/N: ");
             __builder.AddContent(74, SignageSVC.GetSystemMACID());
             __builder.CloseElement();
@@ -158,7 +158,7 @@ namespace SignageApp.WebUI.Pages
             __builder.OpenElement(97, "button");
             __builder.AddAttribute(98, "id", "update");
             __builder.AddAttribute(99, "class", "btn btn-primary m-2");
-            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(100, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(InvokeUpdate)));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(100, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(InvokeUpdate)));
             __builder.AddAttribute(101, "style", "margin-top:15px");
             __builder.AddContent(102, "Update");
             __builder.CloseElement();
@@ -176,7 +176,7 @@ namespace SignageApp.WebUI.Pages
             __builder.AddAttribute(112, "class", "col-md-4 mt-3 mb-3");
             __builder.AddAttribute(113, "style", "text-align:center;");
             __builder.AddMarkupContent(114, "\r\n                © RenvoLor, LLC - ");
-            __builder.AddContent(115, (object)DateTime.Now.Year);
+            __builder.AddContent(115, DateTime.Now.Year);
             __builder.AddContent(116, " - Version: ");
             __builder.AddContent(117, CommonFunctions.AppVersion);
             __builder.AddContent(118, " - Build: ");
