@@ -20,9 +20,6 @@ namespace SignageApp.Data
             {
                 using System.IO.FileStream fileWriteStrm = new System.IO.FileStream(FilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                 fileWriteStrm.Write(EncryptedFileContent, 0, EncryptedFileContent.Length);
-
-                fileWriteStrm.Close();
-                fileWriteStrm.Dispose();
             }
             catch (Exception Ex)
             {

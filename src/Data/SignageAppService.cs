@@ -317,8 +317,7 @@ namespace SignageApp.Data
 
                 if (Pos > 0 && Temp.Length >= Pos + 1 && Temp[Pos].Trim('"').Length == 10)
                 {
-                    DateTime dt1 = CommonFunctions.DateTimeParse("01/01/1900 00:00:00", "MM/dd/yyyy HH:mm:ss");
-                    dt1 = CommonFunctions.DateTimeParse(Temp[Pos].Trim('"') + " 00:00:00");
+                    DateTime dt1 = CommonFunctions.DateTimeParse(Temp[Pos].Trim('"') + " 00:00:00");
                     if (dt1.ToString().IndexOf("1/1/0001 ") < 0) { RtnBool = true; }
                 }
             }
@@ -912,11 +911,7 @@ namespace SignageApp.Data
                                 {
                                     readBinaryXML = new byte[50 * 1024];
 
-                                    int i = f.GetInputStream(zipEntry)
-                                .Read(readBinaryXML, 0, readBinaryXML.Length);
-
-                                    byte[] Tb = new byte[i];
-                                    System.Array.Copy(readBinaryXML, Tb, i);
+                                    f.GetInputStream(zipEntry).Read(readBinaryXML, 0, readBinaryXML.Length);
 
                                     AndroidDecompress d = new AndroidDecompress();
                                     DecompressXML = d.decompressXML(readBinaryXML);

@@ -1234,8 +1234,7 @@ namespace SignageApp.WebUI.Pages
                 return;
             DateTime CurrentTime = GetDateTimeInDate().AddSeconds(CommonFunctions.PlayDuration);
             TimeSpan tsDifference = CommonFunctions.DateTimeParse(CommonFunctions.GetDate() + " " + WaitTime) - CurrentTime;
-            int CompareDifference = 0;
-            CompareDifference = (int)Math.Round(tsDifference.TotalSeconds);
+            int CompareDifference = (int)Math.Round(tsDifference.TotalSeconds);
             if (CompareDifference < 0)
                 return;
 
@@ -1337,10 +1336,9 @@ namespace SignageApp.WebUI.Pages
         {
             DateTime CurrentTime = GetDateTimeInDate();
             TimeSpan tsDifference = CommonFunctions.DateTimeParse(CommonFunctions.GetDate() + " " + WaitTime) - CurrentTime;
-            int CompareDifference = 0;
             // The result is whole seconds until WaitTime today, rounded. For example, 2.4 s gives
             // 2 and -0.6 gives -1. A negative value means the time has already passed.
-            CompareDifference = (int)Math.Round(tsDifference.TotalSeconds);
+            int CompareDifference = (int)Math.Round(tsDifference.TotalSeconds);
             return CompareDifference;
         }
         /// <summary>
@@ -1361,9 +1359,7 @@ namespace SignageApp.WebUI.Pages
                 case "waituntil":
                     if (arrLine.Length < 3)
                         break;
-                    // This value is overwritten on the next line before it is read.
-                    DateTime datetime = CommonFunctions.DateTimeParse("01/01/1900 00:00:00", "MM/dd/yyyy HH:mm:ss");
-                    datetime = CommonFunctions.DateTimeParse(CommonFunctions.GetDate() + " " + arrLine[2].Trim('"'));
+                    DateTime datetime = CommonFunctions.DateTimeParse(CommonFunctions.GetDate() + " " + arrLine[2].Trim('"'));
                     // A time that could not be parsed leaves the parse at DateTime.MinValue.
                     if (datetime == DateTime.MinValue)
                         break;
@@ -1372,8 +1368,7 @@ namespace SignageApp.WebUI.Pages
                 case "playfromlist":
                     if (arrLine.Length < 5 || !arrLine[1].Trim('"').EndsWith(".v3u"))
                         break;
-                    DateTime datetime1 = CommonFunctions.DateTimeParse("01/01/1900 00:00:00", "MM/dd/yyyy HH:mm:ss");
-                    datetime1 = CommonFunctions.DateTimeParse(CommonFunctions.GetDate() + " " + arrLine[4].Trim('"'));
+                    DateTime datetime1 = CommonFunctions.DateTimeParse(CommonFunctions.GetDate() + " " + arrLine[4].Trim('"'));
                     if (datetime1 == DateTime.MinValue)
                         break;
                     ret = true;
