@@ -52,9 +52,9 @@ namespace SignageApp.Data
             MemoryStream memoryStrm = new MemoryStream();
             CryptoStream cryptoStrm = new CryptoStream(memoryStrm, RijndaelCrypto.CreateEncryptor(EncryptionKey, SaltByteArr), CryptoStreamMode.Write);
 
-            byte[] Content1ByteArray = System.Text.Encoding.UTF8.GetBytes(Content);
+            byte[] ContentByteArray = System.Text.Encoding.UTF8.GetBytes(Content);
 
-            cryptoStrm.Write(Content1ByteArray, 0, Content1ByteArray.Length);
+            cryptoStrm.Write(ContentByteArray, 0, ContentByteArray.Length);
 
             try
             {
@@ -69,13 +69,13 @@ namespace SignageApp.Data
 
             // In header add secret password
             ASCIIEncoding PasswordEncoding = new System.Text.ASCIIEncoding();
-            byte[] PasswordHash = PasswordEncoding.GetBytes(Password);
+            byte[] PasswordByteArray = PasswordEncoding.GetBytes(Password);
 
             MemoryStream outMemoryStrm = new MemoryStream();
             BinaryWriter binaryWriteStrm = new BinaryWriter(outMemoryStrm);
 
             if (AddPasswordInHeader == true)
-                binaryWriteStrm.Write(PasswordHash);
+                binaryWriteStrm.Write(PasswordByteArray);
 
             binaryWriteStrm.Write(memoryStrm.ToArray());
 
@@ -102,19 +102,19 @@ namespace SignageApp.Data
 
             try
             {
-                byte[] newHash = new byte[8];
-                byte[] HashByteArr = System.IO.File.ReadAllBytes(FilePath);
+                byte[] PasswordByteArray = new byte[8];
+                byte[] FileByteArray = System.IO.File.ReadAllBytes(FilePath);
 
                 for (int i = 0; i < 8; i++)
                 {
-                    newHash[i] = HashByteArr[i];
+                    PasswordByteArray[i] = FileByteArray[i];
                 }
 
                 // Provide password from header
-                string HashChar = (new System.Text.ASCIIEncoding()).GetString(newHash);
+                string Password = (new System.Text.ASCIIEncoding()).GetString(PasswordByteArray);
 
                 // Get Decryption key
-                byte[] PasswordReceived = (new System.Text.UnicodeEncoding()).GetBytes(HashChar);
+                byte[] PasswordReceived = (new System.Text.UnicodeEncoding()).GetBytes(Password);
 
                 byte[] SaltByteArrayDec = GetSaltByteArray();
 
@@ -127,7 +127,7 @@ namespace SignageApp.Data
                 CryptoStream DecryptionStrm = new CryptoStream(orgMemoryStrm, RijndaelCrypto.CreateDecryptor(PasswordReceived, SaltByteArrayDec), CryptoStreamMode.Write);
 
                 // Decrypt the byte array
-                DecryptionStrm.Write(HashByteArr, 8, HashByteArr.Length - 8);
+                DecryptionStrm.Write(FileByteArray, 8, FileByteArray.Length - 8);
 
                 try
                 {
@@ -147,7 +147,7 @@ namespace SignageApp.Data
                 orgMemoryStrm.Close();
                 orgMemoryStrm.Dispose();
                 orgMemoryStrm = null;
-                HashByteArr = null;
+                FileByteArray = null;
             }
             catch (Exception Ex)
             {
@@ -189,9 +189,9 @@ namespace SignageApp.Data
 
                 CryptoStream DecryptionStrm = new CryptoStream(orgMemoryStrm, RijndaelCrypto.CreateDecryptor(EncryptionKey, SaltByteArrayDec), CryptoStreamMode.Write);
 
-                byte[] xxBytes = System.Convert.FromBase64String(Content);
+                byte[] ContentByteArray = System.Convert.FromBase64String(Content);
 
-                DecryptionStrm.Write(xxBytes, 0, xxBytes.Length);
+                DecryptionStrm.Write(ContentByteArray, 0, ContentByteArray.Length);
 
                 try
                 {
@@ -251,9 +251,9 @@ namespace SignageApp.Data
                 MemoryStream memoryStrm = new MemoryStream();
                 CryptoStream cryptoStrm = new CryptoStream(memoryStrm, RijndaelCrypto.CreateEncryptor(EncryptionKey, SaltByteArray), CryptoStreamMode.Write);
 
-                byte[] Content1ByteArray = System.Text.Encoding.UTF8.GetBytes(Content);
+                byte[] ContentByteArray = System.Text.Encoding.UTF8.GetBytes(Content);
 
-                cryptoStrm.Write(Content1ByteArray, 0, Content1ByteArray.Length);
+                cryptoStrm.Write(ContentByteArray, 0, ContentByteArray.Length);
 
                 try
                 {
