@@ -798,10 +798,10 @@ namespace SignageApp.Data
                 CommonFunctions.DownloadSystemFiles(".vxml", "VisualXML");
                 Thread.Sleep(100);
 
-                bool RtnA = CommonFunctions.DownloadSystemFiles(".vevt", "VisualEventList");
+                bool IsEventListUpdated = CommonFunctions.DownloadSystemFiles(".vevt", "VisualEventList");
                 Thread.Sleep(100);
 
-                if (RtnA) { CommonFunctions.MenuLog("\tEvent lists updated."); } else { CommonFunctions.MenuLog("\tUpdate event lists FAILED"); }
+                if (IsEventListUpdated) { CommonFunctions.MenuLog("\tEvent lists updated."); } else { CommonFunctions.MenuLog("\tUpdate event lists FAILED"); }
                 Thread.Sleep(100);
 
                 CommonFunctions.DownloadSystemFiles(".vdnld", "Downloadlist");
@@ -926,13 +926,12 @@ namespace SignageApp.Data
                 try
                 {
                     // Get Application version
-                    XmlDocument UserDoc = new XmlDocument();
-                    UserDoc.XmlResolver = null;
-                    UserDoc.LoadXml(DecompressXML);
-                    foreach (XmlNode UserNode in UserDoc.SelectNodes("/manifest"))
+                    XmlDocument ManifestDoc = new XmlDocument();
+                    ManifestDoc.XmlResolver = null;
+                    ManifestDoc.LoadXml(DecompressXML);
+                    foreach (XmlNode ManifestNode in ManifestDoc.SelectNodes("/manifest"))
                     {
-                        string UserVersion = UserNode.Attributes["versionName"].Value;
-                        Version = UserVersion;
+                        Version = ManifestNode.Attributes["versionName"].Value;
                     }
                 }
                 catch (Exception ex)
@@ -1030,28 +1029,28 @@ namespace SignageApp.Data
 
                 CommonFunctions.DeleteFileByCheckingExist(ArchiveFilePath);
 
-                string[] DirectoryList = Directory.GetFiles(outFolder, "*.apk");
-                string[] DirectoryList2 = Directory.GetFiles(outFolder, "*.exe");
+                string[] ApkFiles = Directory.GetFiles(outFolder, "*.apk");
+                string[] ExeFiles = Directory.GetFiles(outFolder, "*.exe");
 
                 StringBuilder sbLog = new StringBuilder();
                 string Version = CommonFunctions.AppVersion;
                 bool IsAndroidDevice = true;
-                if (DirectoryList.Length != 0)
+                if (ApkFiles.Length != 0)
                 {
                     IsAndroidDevice = true;
-                    bln = IsUpdatedVersion(DirectoryList[0], out Version);
+                    bln = IsUpdatedVersion(ApkFiles[0], out Version);
                 }
-                if (DirectoryList2.Length != 0)
+                if (ExeFiles.Length != 0)
                 {
                     IsAndroidDevice = false;
-                    bln = IsUpdatedVersion(DirectoryList2[0], out Version);
+                    bln = IsUpdatedVersion(ExeFiles[0], out Version);
                 }
 
                 if (bln)
                 {
                     if (IsAndroidDevice)
                     {
-                        CommonFunctions.MoveFile(DirectoryList[0], CommonFunctions.DownloadPath + "RenvoLorSignage.apk");
+                        CommonFunctions.MoveFile(ApkFiles[0], CommonFunctions.DownloadPath + "RenvoLorSignage.apk");
                     }
                     else
                     {
@@ -1218,10 +1217,10 @@ namespace SignageApp.Data
                 CommonFunctions.DownloadSystemFiles(".vxml", "VisualXML");
                 await Task.Delay(100);
 
-                bool RtnA = CommonFunctions.DownloadSystemFiles(".vevt", "VisualEventList");
+                bool IsEventListUpdated = CommonFunctions.DownloadSystemFiles(".vevt", "VisualEventList");
                 await Task.Delay(100);
 
-                if (RtnA) { CommonFunctions.MenuLog("\tEvent lists updated."); } else { CommonFunctions.MenuLog("\tUpdate event lists FAILED"); }
+                if (IsEventListUpdated) { CommonFunctions.MenuLog("\tEvent lists updated."); } else { CommonFunctions.MenuLog("\tUpdate event lists FAILED"); }
                 await Task.Delay(100);
 
                 CommonFunctions.DownloadSystemFiles(".vdnld", "Downloadlist");
@@ -1263,8 +1262,8 @@ namespace SignageApp.Data
                 CommonFunctions.DownloadSystemFiles(".param", "Sysparam");
                 CommonFunctions.DownloadSystemFiles(".vxml", "VisualXML");
 
-                bool RtnA = CommonFunctions.DownloadSystemFiles(".vevt", "VisualEventList");
-                if (RtnA) { CommonFunctions.MenuLog("\tEvent lists updated."); } else { CommonFunctions.MenuLog("\tUpdate event lists FAILED"); }
+                bool IsEventListUpdated = CommonFunctions.DownloadSystemFiles(".vevt", "VisualEventList");
+                if (IsEventListUpdated) { CommonFunctions.MenuLog("\tEvent lists updated."); } else { CommonFunctions.MenuLog("\tUpdate event lists FAILED"); }
 
                 CommonFunctions.DownloadSystemFiles(".vdnld", "Downloadlist");
 
