@@ -86,25 +86,25 @@ namespace SignageApp.Data
         {
             WriteEncryptedLog(CommonFunctions.LogPath + "MenuSyncParam.log", Logs);
         }
-        public static void WriteSignageFileLogs(string Prefix, string MP3File, string Message, bool PlayFromCampaign)
+        public static void WriteSignageFileLogs(string Prefix, string MediaFile, string Message, bool PlayFromCampaign)
         {
             // Campaign playback is marked with a "VC" prefix, so "IMG" becomes "VCIMG".
             if (PlayFromCampaign) { Prefix = "VC" + Prefix; }
-            string Logs = CommonFunctions.GetDateTime() + "|" + Prefix + "|" + MP3File + "|" + Message + Environment.NewLine;
+            string Logs = CommonFunctions.GetDateTime() + "|" + Prefix + "|" + MediaFile + "|" + Message + Environment.NewLine;
             WriteEncryptedLog(CommonFunctions.LogPath + "EventLst.log", Logs);
         }
-        public static void WriteImageLogs(string MP3File, string Message, bool PlayFromCampaign)
+        public static void WriteImageLogs(string MediaFile, string Message, bool PlayFromCampaign)
         {
             string writeMode = "IMG";
             if (PlayFromCampaign) { writeMode = "VCIMG"; }
-            string Logs = CommonFunctions.GetDateTime() + "|" + writeMode + "|" + MP3File + "|" + Message + Environment.NewLine;
+            string Logs = CommonFunctions.GetDateTime() + "|" + writeMode + "|" + MediaFile + "|" + Message + Environment.NewLine;
             WriteEncryptedLog(CommonFunctions.LogPath + "EventLst.log", Logs);
         }
-        public static void WriteVideoLogs(string MP3File, string Message, bool PlayFromCampaign)
+        public static void WriteVideoLogs(string MediaFile, string Message, bool PlayFromCampaign)
         {
             string writeMode = "VDO";
             if (PlayFromCampaign) { writeMode = "VCVDO"; }
-            string Logs = CommonFunctions.GetDateTime() + "|" + writeMode + "|" + MP3File + "|" + Message + Environment.NewLine;
+            string Logs = CommonFunctions.GetDateTime() + "|" + writeMode + "|" + MediaFile + "|" + Message + Environment.NewLine;
             WriteEncryptedLog(CommonFunctions.LogPath + "EventLst.log", Logs);
         }
 

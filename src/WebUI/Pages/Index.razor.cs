@@ -742,15 +742,15 @@ namespace SignageApp.WebUI.Pages
 
             // The schedule file is named after the device serial. If it does not exist, 0 is
             // returned, which keeps the parser idle.
-            string strVXMLFile = CommonFunctions.DownloadPath + CommonFunctions.SerialNumber + ".vevt";
-            if (!File.Exists(strVXMLFile))
+            string strVEVTFile = CommonFunctions.DownloadPath + CommonFunctions.SerialNumber + ".vevt";
+            if (!File.Exists(strVEVTFile))
             {
                 CommonFunctions.WriteLine("Signage|File " + CommonFunctions.SerialNumber + ".vevt not found");
                 return 0;
             }
             CommonFunctions.ParseVXMLFile();
             CommonFunctions.WriteLine("Signage|Parsing " + CommonFunctions.SerialNumber + ".vevt");
-            int day = CommonFunctions.GetTodaysEventList(strVXMLFile);
+            int day = CommonFunctions.GetTodaysEventList(strVEVTFile);
             // A null list together with day 0 means the schedule is paused. An empty list means
             // nothing is scheduled for today.
             if (CommonFunctions.TodayEventList == null)
