@@ -9,13 +9,10 @@ using Microsoft.JSInterop;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using MarkupString = Microsoft.AspNetCore.Components.MarkupString;
-using System.Runtime.InteropServices.ComTypes;
 using Microsoft.AspNetCore.SignalR.Client;
 using System.Xml;
 using Xamarin.Essentials;
-using Microsoft.Win32;
 using SignageApp.WebUI;
-using System.Security.Cryptography;
 using System.IO;
 
 namespace SignageApp.WebUI.Pages
