@@ -919,7 +919,7 @@ namespace SignageApp.WebUI.Pages
                     {
                         CommonFunctions.WriteLine("Signage|Not Exist on disk and not downloading - Skip it");
                         //for some reason file removed even after downloading. i.e if it is invalid file like 0 byte file
-                        SetLastPlayedMediaIndex(V3uFile, Index++);
+                        SetLastPlayedMediaIndex(V3uFile, Index);
                     }
                     else
                         CommonFunctions.WriteLine("Signage|Still Downloading [" + V3uFile + " - " + MediaFile + "], hold for that signage file.");
