@@ -318,7 +318,7 @@ namespace SignageApp.Data
                 if (Pos > 0 && Temp.Length >= Pos + 1 && Temp[Pos].Trim('"').Length == 10)
                 {
                     DateTime dt1 = CommonFunctions.DateTimeParse(Temp[Pos].Trim('"') + " 00:00:00");
-                    if (dt1.ToString().IndexOf("1/1/0001 ") < 0) { RtnBool = true; }
+                    if (dt1 != DateTime.MinValue) { RtnBool = true; }
                 }
             }
             else if (CommandLine.StartsWith("Msg_") && CommandLine.IndexOf(".") > 0)
